@@ -1,0 +1,5 @@
+using McScanner.Signatures;
+
+namespace McScanner.Core.Analysis;
+
+public sealed record KnownTool(string Label, string Kind, Severity Severity);

@@ -1,0 +1,11 @@
+namespace McScanner.Core.Analysis;
+
+public enum EndpointScope
+{
+    Unspecified,
+    Loopback,
+    Private,
+    LinkLocal,
+    Multicast,
+    Public,
+}

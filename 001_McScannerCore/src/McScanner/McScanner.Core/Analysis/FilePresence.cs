@@ -1,0 +1,8 @@
+namespace McScanner.Core.Analysis;
+
+public enum FilePresence
+{
+    Exists,
+    Missing,
+    Unknown,
+}

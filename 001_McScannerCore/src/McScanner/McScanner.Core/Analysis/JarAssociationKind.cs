@@ -1,0 +1,10 @@
+namespace McScanner.Core.Analysis;
+
+public enum JarAssociationKind
+{
+    None,
+    Java,
+    JavaWithAgent,
+    Archiver,
+    Other,
+}

@@ -1,0 +1,9 @@
+namespace McScanner.Core.Analysis;
+
+public enum JournalAssessment
+{
+    Normal,
+    RecentlyRecreated,
+    FreshInstall,
+    ShortCoverage,
+}

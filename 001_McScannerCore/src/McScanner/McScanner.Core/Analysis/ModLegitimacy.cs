@@ -1,0 +1,8 @@
+namespace McScanner.Core.Analysis;
+
+public enum ModLegitimacy
+{
+    Unknown,
+    Legit,
+    LegitNotable,
+}

@@ -1,0 +1,8 @@
+namespace McScanner.Core.Analysis;
+
+public enum PatternEncoding
+{
+    Ascii,
+    Utf16,
+    Aob,
+}

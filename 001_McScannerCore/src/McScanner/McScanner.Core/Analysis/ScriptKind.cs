@@ -1,0 +1,10 @@
+namespace McScanner.Core.Analysis;
+
+public enum ScriptKind
+{
+    None,
+    AutoHotkey,
+    Lua,
+    MacroRecorder,
+    BloodyMacro,
+}

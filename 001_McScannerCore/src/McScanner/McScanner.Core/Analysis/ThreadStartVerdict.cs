@@ -1,0 +1,10 @@
+namespace McScanner.Core.Analysis;
+
+public enum ThreadStartVerdict
+{
+    Unknown,
+    InsideImage,
+    KnownInjectionEntry,
+    OutsideImagePrivateExecutable,
+    OutsideImage,
+}

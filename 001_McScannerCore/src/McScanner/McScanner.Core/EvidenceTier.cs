@@ -1,0 +1,8 @@
+namespace McScanner.Core;
+
+public enum EvidenceTier
+{
+    A,
+    B,
+    C,
+}

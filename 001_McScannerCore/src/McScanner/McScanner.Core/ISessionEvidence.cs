@@ -1,0 +1,6 @@
+namespace McScanner.Core;
+
+public interface ISessionEvidence
+{
+    bool RanInSession(string fileNameOrPath);
+}

@@ -1,0 +1,11 @@
+namespace McScanner.Core;
+
+public enum ModuleRunStatus
+{
+    Pending,
+    Running,
+    Completed,
+    Failed,
+    TimedOut,
+    Cancelled,
+}

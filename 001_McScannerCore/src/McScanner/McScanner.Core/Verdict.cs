@@ -1,0 +1,9 @@
+namespace McScanner.Core;
+
+public enum Verdict
+{
+    Clean,
+    Suspicious,
+    Dirty,
+    Cheating,
+}

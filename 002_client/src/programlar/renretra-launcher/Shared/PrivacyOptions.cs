@@ -1,0 +1,3 @@
+namespace McScanner.Client.Shared;
+
+public sealed record PrivacyOptions(bool IncludeRawEvidence = false, bool IncludeFullFileList = false);
