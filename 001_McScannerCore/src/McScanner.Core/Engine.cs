@@ -219,6 +219,7 @@ public sealed class ScanEngine
 
         var weights = _modules.GroupBy(m => m.Id).ToDictionary(g => g.Key, g => g.First().SeverityWeight);
         result.Score = ScoreCalculator.Calculate(result.Findings, weights);
+        result.Indications = IndicationBuilder.Build(result);
         result.FileActivity = _context.BuildFileActivitySummary();
         result.FinishedAt = DateTimeOffset.Now;
         result.Cancelled = ct.IsCancellationRequested;

@@ -11,21 +11,21 @@ public static class ModuleCatalog
     /// <summary>Create the full module set for a scan.</summary>
     public static IReadOnlyList<IScanModule> CreateAll(ScanContext context) => new IScanModule[]
     {
-        new PrivilegeModule(context),
-        new ProcessModule(context),
-        new InjectionModule(context),
-        new JvmArgumentsModule(context),
-        new MinecraftDirectoryModule(context),
-        new MemorySignatureModule(context),
-        new RegistryModule(context),
-        new ExecutionEvidenceModule(context),
-        new DeletedFilesModule(context),
-        new BrowserDownloadsModule(context),
-        new DriverModule(context),
-        new ExternalToolsModule(context),
-        new WindowModule(context),
-        new NetworkModule(context),
-        new KernelTelemetryModule(context),
+        // new PrivilegeModule(context),
+        // new ProcessModule(context),
+        // new InjectionModule(context),
+        // new JvmArgumentsModule(context),
+        // new MinecraftDirectoryModule(context),
+        // new MemorySignatureModule(context),
+        // new RegistryModule(context),
+        // new ExecutionEvidenceModule(context),
+        // new DeletedFilesModule(context),
+        // new BrowserDownloadsModule(context),
+        // new DriverModule(context),
+        // new ExternalToolsModule(context),
+        // new WindowModule(context),
+        // new NetworkModule(context),
+        // new KernelTelemetryModule(context),
     };
 
     static readonly Lazy<IReadOnlyList<ModuleDescriptor>> Descriptors = new(() =>

@@ -144,13 +144,13 @@ public abstract class ScanModuleBase : IScanModule, IPartialResultSource
 
     protected void Log(string message, string level = "info") => Context.Log(Id, level, message);
 
-    /// <summary>Populate Sha256 + Authenticode verdict for a path.</summary>
-    protected async Task<Evidence> BuildFileEvidenceAsync(string path, CancellationToken ct,
-        bool verifySignature = true)
+    /// <summary>Populate Sha256 + Authenticode verdict for a path; <paramref name="compute"/> false gives the path alone.</summary>
+    protected async Task<Evidence> BuildFileEvidenceAsync(string? path, CancellationToken ct,
+        bool verifySignature = true, bool includeHash = true, bool compute = true)
     {
         var evidence = new Evidence { Path = path };
-        if (string.IsNullOrWhiteSpace(path)) return evidence;
-        evidence.Sha256 = await Context.Hasher.Sha256Async(path, ct).ConfigureAwait(false);
+        if (!compute || string.IsNullOrWhiteSpace(path)) return evidence;
+        if (includeHash) evidence.Sha256 = await Context.Hasher.Sha256Async(path, ct).ConfigureAwait(false);
         if (verifySignature && System.IO.File.Exists(path))
         {
             var info = Context.Authenticode.Verify(path);

@@ -75,17 +75,17 @@ public static class GameIntegrityAnalyzer
         if (code[0] == 0xE9 && code.Length >= 5)
         {
             int rel = BinaryPrimitives.ReadInt32LittleEndian(code[1..]);
-            return (HookKind.RelativeJmp, address + 5 + rel);
+            return (HookKind.JmpRel32, address + 5 + rel);
         }
         // FF 25 disp32 — jmp qword [rip+disp32]
         if (code[0] == 0xFF && code[1] == 0x25 && code.Length >= 6)
         {
             long rel = BinaryPrimitives.ReadInt32LittleEndian(code[2..]);
-            return (HookKind.IndirectJmp, readPointer(address + 6 + rel) ?? 0);
+            return (HookKind.JmpIndirect, readPointer(address + 6 + rel) ?? 0);
         }
         // 48 B8 imm64 / FF E0 — mov rax, imm; jmp rax
         if (code.Length >= 12 && code[0] == 0x48 && code[1] == 0xB8 && code[10] == 0xFF && code[11] == 0xE0)
-            return (HookKind.AbsoluteJmp, BinaryPrimitives.ReadInt64LittleEndian(code[2..]));
+            return (HookKind.MovRaxJmp, BinaryPrimitives.ReadInt64LittleEndian(code[2..]));
         // 68 imm32 C3 — push imm; ret
         if (code.Length >= 6 && code[0] == 0x68 && code[5] == 0xC3)
             return (HookKind.PushRet, BinaryPrimitives.ReadUInt32LittleEndian(code[1..]));

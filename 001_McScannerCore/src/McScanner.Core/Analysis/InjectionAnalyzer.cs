@@ -179,7 +179,7 @@ public static class InjectionAnalyzer {
         var byBase = new Dictionary<long, MappedImage>();
         var images = new List<MappedImage>();
         foreach (var region in regions) {
-            if (region.Type != MemoryFlags.MEM_IMAGE || region.State == MemoryFlags.MEM_FREE) continue;
+            if (region.Type != MemoryFlags.MemImage || region.State == MemoryFlags.MemFree) continue;
             if (!byBase.TryGetValue(region.AllocationBase, out var image)) {
                 image = new MappedImage { Base = region.AllocationBase, End = region.BaseAddress + region.Size };
                 byBase[region.AllocationBase] = image;
@@ -187,7 +187,7 @@ public static class InjectionAnalyzer {
             }
             if (region.BaseAddress + region.Size > image.End)
                 image.End = region.BaseAddress + region.Size;
-            if (region.State == MemoryFlags.MEM_COMMIT) {
+            if (region.State == MemoryFlags.MemCommit) {
                 if (MemoryFlags.IsExecutable(region.Protect)) image.HasExecutable = true;
                 if (MemoryFlags.IsWritableExecutable(region.Protect)) {
                     image.WritableExecutableBytes += region.Size;
@@ -209,8 +209,8 @@ public static class InjectionAnalyzer {
 
     /// <summary>Taahhüt edilmiş, özel (MEM_PRIVATE) ve yürütülebilir bölge mi.</summary>
     public static bool IsPrivateExecutable(MemoryRegion region) =>
-        region.State == MemoryFlags.MEM_COMMIT &&
-        region.Type == MemoryFlags.MEM_PRIVATE &&
+        region.State == MemoryFlags.MemCommit &&
+        region.Type == MemoryFlags.MemPrivate &&
         MemoryFlags.IsExecutable(region.Protect);
 
     public static PrivateExecStats ComputePrivateExecStats(IEnumerable<MemoryRegion> regions) {
@@ -243,7 +243,7 @@ public static class InjectionAnalyzer {
         var byAllocation = new Dictionary<long, List<MemoryRegion>>();
         if (candidates.Count == 0) return byAllocation;
         foreach (var region in regions) {
-            if (region.State != MemoryFlags.MEM_COMMIT || region.Type != MemoryFlags.MEM_PRIVATE) continue;
+            if (region.State != MemoryFlags.MemCommit || region.Type != MemoryFlags.MemPrivate) continue;
             if (!candidates.Contains(region.AllocationBase)) continue;
             if (!byAllocation.TryGetValue(region.AllocationBase, out var list))
                 byAllocation[region.AllocationBase] = list = new List<MemoryRegion>();

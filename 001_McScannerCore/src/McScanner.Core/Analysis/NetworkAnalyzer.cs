@@ -208,7 +208,7 @@ public static partial class NetworkAnalyzer
             if (other.IsListening && other.LocalPort == connection.RemotePort)
             {
                 EndpointScope scope = ClassifyEndpoint(other.LocalAddress);
-                if (scope is EndpointScope.Loopback or EndpointScope.Any)
+                if (scope is EndpointScope.Loopback or EndpointScope.Unspecified)
                 {
                     return other.Pid;
                 }
@@ -307,7 +307,7 @@ public static partial class NetworkAnalyzer
     /// </summary>
     public static bool IsSinkholeAddress(string address) =>
         IPAddress.TryParse(address, out IPAddress? parsed)
-        && ClassifyEndpoint(parsed) is EndpointScope.Loopback or EndpointScope.Any;
+        && ClassifyEndpoint(parsed) is EndpointScope.Loopback or EndpointScope.Unspecified;
 
     /// <summary>
     /// ProxyServer değerini uç noktalara ayırır ("http=host:port;https=host:port", "scheme://host:port",
@@ -396,7 +396,7 @@ public static partial class NetworkAnalyzer
         }
 
         return IPAddress.TryParse(normalized, out IPAddress? address)
-            && ClassifyEndpoint(address) is EndpointScope.Loopback or EndpointScope.Any;
+            && ClassifyEndpoint(address) is EndpointScope.Loopback or EndpointScope.Unspecified;
     }
 
     /// <summary>Proxy ayarındaki uç noktalardan herhangi biri yerel makineyi mi gösteriyor?</summary>

@@ -61,7 +61,7 @@ namespace McScanner.Core.Modules
                 {
                     Add(tool.Severity, tool.Kind + ": " + tool.Label, process.Name + " çalışıyor.",
                         new Evidence { Path = process.Path, Pid = process.Pid, Raw = process.CommandLine ?? process.Name },
-                        startTime: process.StartTime);
+                        eventTime: process.StartTime);
                 }
             }
 
@@ -175,7 +175,7 @@ namespace McScanner.Core.Modules
                             ExternalToolAnalyzer.KindLabel(assessment.Kind) + ": " + name,
                             assessment.Summary,
                             new Evidence { Path = file, Sha256 = await Context.Hasher.Sha256Async(file, ct).ConfigureAwait(false), Raw = string.Join(Environment.NewLine, assessment.Indicators) },
-                            startTime: info.LastWriteTime);
+                            eventTime: info.LastWriteTime);
                     }, file).ConfigureAwait(false);
                 }
             }

@@ -222,7 +222,7 @@ public sealed partial class InjectionModule : ScanModuleBase
         {
             using var process = Process.GetProcessById(pid);
             var list = new List<LoaderModule>();
-            foreach (ProcessModule module in process.Modules)
+            foreach (System.Diagnostics.ProcessModule module in process.Modules)
             {
                 try
                 {
@@ -345,15 +345,15 @@ public sealed partial class InjectionModule : ScanModuleBase
         var zone = PathUtil.Classify(path);
         var facts = new ModuleFacts(
             Path: path,
-            SignatureState: signature.State,
-            TrustedSigner: trustedSigner,
-            InJava: javaHome is not null && PathUtil.IsUnder(path, javaHome),
-            InGame: gameRoots.Any(root => PathUtil.IsUnder(path, root)),
+            Signature: signature.State,
+            SignerTrusted: trustedSigner,
+            InJavaHome: javaHome is not null && PathUtil.IsUnder(path, javaHome),
+            InGameRoot: gameRoots.Any(root => PathUtil.IsUnder(path, root)),
             InWindows: zone == PathZone.Windows,
             InProgramFiles: zone == PathZone.ProgramFiles,
             InTemp: zone == PathZone.Temp,
-            KnownNativeLibrary: InjectionAnalyzer.IsKnownNativeLibrary(path),
-            DiskMissing: !exists && IsVerifiablyMissing(path));
+            KnownNative: InjectionAnalyzer.IsKnownNativeLibrary(path),
+            MissingOnDisk: !exists && IsVerifiablyMissing(path));
 
         string? sha256 = null;
         if (exists && (!signature.IsValid || (!trustedSigner && !facts.InWindows)))

@@ -57,7 +57,7 @@ public sealed class JvmArgumentsModule : ScanModuleBase
             return;
         }
 
-        JvmArgAnalysis analysis = JvmArgAnalyzer.Analyze(java.CommandLine, parseMainClass: true);
+        JvmArgAnalysis analysis = JvmArgAnalyzer.Analyze(java.CommandLine, hasExecutable: true);
         string raw = PathUtil.Truncate(JvmArgAnalyzer.RedactSecrets(java.CommandLine), 6000);
 
         // --- Argüman bulguları ---
@@ -154,7 +154,7 @@ public sealed class JvmArgumentsModule : ScanModuleBase
                 if (key.GetValue(variable) is not string value || string.IsNullOrWhiteSpace(value))
                     continue;
 
-                JvmArgAnalysis analysis = JvmArgAnalyzer.Analyze(value, parseMainClass: false);
+                JvmArgAnalysis analysis = JvmArgAnalyzer.Analyze(value, hasExecutable: false);
                 var ev = new Evidence { Raw = variable + "=" + value }.With("key", where + @"\" + variable);
 
                 if (analysis.Flags.Count == 0)

@@ -4,7 +4,6 @@ using System.Text;
 using McScanner.Core.Analysis;
 using McScanner.Core.Native;
 using McScanner.Signatures;
-using McScanner.Signatures.AhoCorasick;
 using Microsoft.Win32.SafeHandles;
 
 namespace McScanner.Core.Modules;

@@ -284,21 +284,21 @@ public sealed class RegistryModule : ScanModuleBase
             Add(Severity.High, $"Launcher profilinde riskli JVM argümanı: {profile.Name}",
                 "Profil, oyunu ajan/boot classpath/doğrulama kapatma argümanlarıyla başlatıyor: " + string.Join(", ", riskyArgs),
                 new Evidence { Path = file, Raw = raw }.With("key", file + "|" + profile.Name),
-                lastUsed: profile.LastUsed);
+                eventTime: profile.LastUsed);
         foreach (var cmd in new[] { profile.WrapperCommand, profile.PreLaunchCommand })
         {
             if (!string.IsNullOrWhiteSpace(cmd))
                 Add(Severity.Medium, $"Launcher profilinde özel komut: {profile.Name}",
                     "Profil, oyundan önce/oyunun etrafında ek bir komut çalıştırıyor.",
                     new Evidence { Path = file, Raw = cmd }.With("key", file + "|" + profile.Name + "|cmd"),
-                    lastUsed: profile.LastUsed);
+                    eventTime: profile.LastUsed);
         }
         foreach (var text in new[] { profile.Name, profile.LastVersionId, profile.JavaArgs })
         {
             foreach (var sig in Signatures.Match(McScanner.Signatures.SignatureType.ProcessName, text))
                 AddSignature(sig, $"Launcher profili: {profile.Name}",
                     $"Profil {sig.Client} sürümünü/adını içeriyor.",
-                    new Evidence { Path = file, Raw = raw }, lastUsed: profile.LastUsed);
+                    new Evidence { Path = file, Raw = raw }, eventTime: profile.LastUsed);
         }
     }
 }

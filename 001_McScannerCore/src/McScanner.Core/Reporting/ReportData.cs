@@ -13,6 +13,9 @@ namespace McScanner.Core.Reporting;
 /// </summary>
 internal sealed class ReportData
 {
+    /// <summary>PDF üreticisi ve alt bilgi metni.</summary>
+    public const string Attribution = "renretra scanner — built by lorbezo";
+
     /// <summary>PDF ve metin raporlarının bulgu gruplarında kullandığı şiddet sırası (kritikten bilgiye).</summary>
     public static readonly Severity[] SeverityOrder =
     {

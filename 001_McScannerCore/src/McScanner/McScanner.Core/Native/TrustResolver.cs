@@ -15,4 +15,6 @@ public enum SignatureState
     Untrusted,
     /// <summary>Verification could not be performed (access denied, file missing).</summary>
     Unknown,
+    /// <summary>Signed, but the chain ends in a test root (test signing).</summary>
+    UntrustedTestRoot,
 }
