@@ -13,10 +13,10 @@ public static class ModuleCatalog
     {
         // new PrivilegeModule(context),
         // new ProcessModule(context),
-        // new InjectionModule(context),
+        new InjectionModule(context),
         // new JvmArgumentsModule(context),
         // new MinecraftDirectoryModule(context),
-        // new MemorySignatureModule(context),
+        new MemorySignatureModule(context),
         // new RegistryModule(context),
         // new ExecutionEvidenceModule(context),
         // new DeletedFilesModule(context),

@@ -297,3 +297,9 @@ public sealed class MappedImage
 
 /// <summary>Totals of private executable memory in a process.</summary>
 public sealed record PrivateExecStats(int RegionCount, long Bytes, int RwxRegionCount, long RwxBytes, int AllocationCount);
+
+/// <summary>Detour found in a function prologue: jump kind and where it leads.</summary>
+public sealed record InlineHook(HookKind Kind, long Target);
+
+/// <summary>One RTL_UNLOAD_EVENT_TRACE entry: a DLL that was loaded into the process and unloaded again.</summary>
+public sealed record UnloadedModule(string Name, long BaseAddress, long Size, uint TimeDateStamp);

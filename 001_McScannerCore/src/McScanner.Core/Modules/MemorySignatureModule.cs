@@ -103,13 +103,24 @@ public sealed class MemorySignatureModule : ScanModuleBase
         MemoryPatternSet patterns,
         long maxBytes,
         Func<bool> outOfTime,
+        CancellationToken ct) =>
+        ScanRegions(ProcessMemory.EnumerateRegions(handle), (address, span) => ProcessMemory.Read(handle, address, span),
+            patterns, maxBytes, outOfTime, ct);
+
+    /// <summary>Bölgeleri <paramref name="reader"/> ile parça parça okuyup tarar.</summary>
+    internal static MemoryScanResult ScanRegions(
+        IEnumerable<MemoryRegion> regions,
+        Func<long, Span<byte>, int> reader,
+        MemoryPatternSet patterns,
+        long maxBytes,
+        Func<bool> outOfTime,
         CancellationToken ct)
     {
         MemoryScanResult result = new();
         byte[] buffer = ArrayPool<byte>.Shared.Rent(ChunkSize);
         try
         {
-            foreach (MemoryRegion region in ProcessMemory.EnumerateRegions(handle))
+            foreach (MemoryRegion region in regions)
             {
                 if (!region.IsReadable)
                 {
@@ -119,6 +130,7 @@ public sealed class MemorySignatureModule : ScanModuleBase
                 result.Regions++;
 
                 int state = 0;
+                int carried = 0;
                 long position = region.BaseAddress;
                 while (position < region.End)
                 {
@@ -129,22 +141,28 @@ public sealed class MemorySignatureModule : ScanModuleBase
                         return result;
                     }
 
-                    int toRead = (int)Math.Min(ChunkSize, region.End - position);
-                    int read = ProcessMemory.Read(handle, position, buffer.AsSpan(0, toRead));
+                    int toRead = (int)Math.Min(ChunkSize - carried, region.End - position);
+                    int read = reader(position, buffer.AsSpan(carried, toRead));
                     if (read <= 0)
                     {
                         // Bölgenin ortasındaki okunamaz parça: otomat durumu kopar.
                         state = 0;
+                        carried = 0;
                         position += toRead;
                         continue;
                     }
 
-                    ScanBuffer(buffer.AsSpan(0, read), position, patterns, ref state, result);
+                    ScanBuffer(buffer.AsSpan(0, carried + read), position - carried, patterns, ref state, result, carried);
                     result.BytesScanned += read;
                     if (read < toRead)
                     {
                         state = 0;
                     }
+
+                    // Parçanın son (en uzun desen - 1) baytı sonrakinin önüne taşınır: sınıra düşen AOB de bulunur.
+                    int keep = read < toRead ? 0 : Math.Min(carried + read, patterns.MaxPatternLength - 1);
+                    buffer.AsSpan(carried + read - keep, keep).CopyTo(buffer);
+                    carried = keep;
 
                     position += toRead;
                 }
@@ -160,23 +178,25 @@ public sealed class MemorySignatureModule : ScanModuleBase
 
     // ---------------- eşleştirme ----------------
 
-    /// <summary>Tek bellek tamponunu tarar (otomat + her AOB).</summary>
+    /// <summary>Tek bellek tamponunu tarar (otomat + her AOB). İlk <paramref name="carried"/> bayt önceki
+    /// parçada taranmıştır: otomat onları atlar, AOB yalnız onlardan taşan eşleşmeleri bildirir.</summary>
     public static void ScanBuffer(
         ReadOnlySpan<byte> data,
         long baseAddress,
         MemoryPatternSet patterns,
         ref int state,
-        MemoryScanResult result)
+        MemoryScanResult result,
+        int carried = 0)
     {
         patterns.Automaton.Scan(
-            data,
+            data[carried..],
             ref state,
-            baseAddress,
+            baseAddress + carried,
             (pattern, end) => Record(result, patterns.LiteralOwner[pattern], end - patterns.LiteralLength[pattern], patterns.LiteralEncoding[pattern]));
 
         foreach ((int owner, AobPattern aob) in patterns.Aobs)
         {
-            int from = 0;
+            int from = Math.Max(0, carried - aob.Length + 1);
             int count = 0;
             int at;
             while (count < MaxAobHitsPerBuffer && (at = aob.IndexIn(data, from)) >= 0)

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -148,6 +149,27 @@ public static class ProcessMemory
         }
 
         return list;
+    }
+
+    /// <summary>
+    /// The process's unload-event trace: the ring ntdll keeps of the DLLs last unloaded from it. ntdll sits at the
+    /// same address in every process, so the trace's locations found here hold in the target too.
+    /// Raw entries with their size and count; null when the trace can't be read.
+    /// </summary>
+    public static (byte[] Buffer, int ElementSize, int Count)? ReadUnloadTrace(SafeProcessHandle handle)
+    {
+        RtlGetUnloadEventTraceEx(out nint sizeAt, out nint countAt, out nint traceAt);
+        Span<byte> word = stackalloc byte[8];
+        if (Read(handle, sizeAt, word[..4]) < 4) return null;
+        int elementSize = BinaryPrimitives.ReadInt32LittleEndian(word);
+        if (Read(handle, countAt, word[..4]) < 4) return null;
+        int count = BinaryPrimitives.ReadInt32LittleEndian(word);
+        if (Read(handle, traceAt, word) < 8) return null;
+        long trace = BinaryPrimitives.ReadInt64LittleEndian(word);
+        if (trace == 0 || elementSize <= 0 || count <= 0 || (long)elementSize * count > 1 << 20) return null;
+
+        byte[] buffer = new byte[elementSize * count];
+        return Read(handle, trace, buffer) == buffer.Length ? (buffer, elementSize, count) : null;
     }
 
     /// <summary>Address (in-process) of an export from a module already loaded in <i>this</i> process.</summary>
