@@ -293,8 +293,8 @@ public sealed class BrowserDownloadsModule : ScanModuleBase
 
             // Hem dosya adı hem indirme adresi imzalarla eşleştirilir.
             var risky = RiskyExtensions.Contains(Path.GetExtension(fileName), StringComparer.OrdinalIgnoreCase);
-            var matches = Signatures.MatchAny(fileName, SignatureType.Download, SignatureType.DownloadUrl)
-                .Concat(Signatures.Match(SignatureType.Download, download.Url))
+            var matches = Signatures.MatchAny(fileName, SignatureType.Download)
+                .Concat(Signatures.Match(SignatureType.DownloadUrl, download.Url))
                 .DistinctBy(s => s.Id)
                 .ToList();
             foreach (var entry in matches)
