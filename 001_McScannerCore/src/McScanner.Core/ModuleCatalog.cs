@@ -23,9 +23,9 @@ public static class ModuleCatalog
         // new BrowserDownloadsModule(context),
         // new DriverModule(context),
         // new ExternalToolsModule(context),
-        // new WindowModule(context),
-        // new NetworkModule(context),
-        // new KernelTelemetryModule(context),
+        new WindowModule(context),
+        new NetworkModule(context),
+        new KernelTelemetryModule(context),
     };
 
     static readonly Lazy<IReadOnlyList<ModuleDescriptor>> Descriptors = new(() =>
