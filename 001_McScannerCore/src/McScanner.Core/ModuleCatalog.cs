@@ -11,13 +11,13 @@ public static class ModuleCatalog
     /// <summary>Create the full module set for a scan.</summary>
     public static IReadOnlyList<IScanModule> CreateAll(ScanContext context) => new IScanModule[]
     {
-        // new PrivilegeModule(context),
-        // new ProcessModule(context),
+        new PrivilegeModule(context),
+        new ProcessModule(context),
         new InjectionModule(context),
-        // new JvmArgumentsModule(context),
-        // new MinecraftDirectoryModule(context),
+        new JvmArgumentsModule(context),
+        new MinecraftDirectoryModule(context),
         new MemorySignatureModule(context),
-        // new RegistryModule(context),
+        new RegistryModule(context),
         new ExecutionEvidenceModule(context),
         new DeletedFilesModule(context),
         new BrowserDownloadsModule(context),

@@ -241,7 +241,7 @@ public abstract class ScanModuleBase : IScanModule, IPartialResultSource
         ex is UnauthorizedAccessException or SecurityException or IOException or
             Win32Exception or InvalidDataException or System.Management.ManagementException or
             COMException or SqliteException or InvalidOperationException or NotSupportedException
-            or ArgumentException;
+            or ArgumentException or DllNotFoundException;
 
     protected static string Describe(Exception ex) => ex.GetType().Name + ": " + ex.Message;
 }

@@ -146,7 +146,7 @@ public sealed class JvmArgumentsModule : ScanModuleBase
 
         foreach (var (hive, sub, where) in roots)
         {
-            using Microsoft.Win32.RegistryKey? key = hive.OpenSubKey(sub);
+            using Microsoft.Win32.RegistryKey? key = hive?.OpenSubKey(sub);
             if (key is null) continue;
 
             foreach (string variable in OptionVariables)

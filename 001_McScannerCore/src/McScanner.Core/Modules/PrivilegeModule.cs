@@ -140,7 +140,7 @@ public sealed class PrivilegeModule : ScanModuleBase
     {
         Try("UAC ayarları (registry)", () =>
         {
-            using var key = Registry.LocalMachine.OpenSubKey(PoliciesKey);
+            using var key = Registry.LocalMachine?.OpenSubKey(PoliciesKey);
             if (key is null) return;
             state.EnableLua = ToInt(key.GetValue("EnableLUA"));
             state.ConsentPromptBehaviorAdmin = ToInt(key.GetValue("ConsentPromptBehaviorAdmin"));
@@ -149,13 +149,13 @@ public sealed class PrivilegeModule : ScanModuleBase
 
         Try("Secure Boot durumu (registry)", () =>
         {
-            using var key = Registry.LocalMachine.OpenSubKey(SecureBootKey);
+            using var key = Registry.LocalMachine?.OpenSubKey(SecureBootKey);
             state.SecureBootEnabled = key is null ? null : ToInt(key.GetValue("UEFISecureBootEnabled"));
         });
 
         Try("önyükleme seçenekleri (SystemStartOptions)", () =>
         {
-            using var key = Registry.LocalMachine.OpenSubKey(ControlKey);
+            using var key = Registry.LocalMachine?.OpenSubKey(ControlKey);
             state.SystemStartOptions = key?.GetValue("SystemStartOptions") as string;
         });
 
@@ -192,7 +192,7 @@ public sealed class PrivilegeModule : ScanModuleBase
         {
             foreach (var (path, name) in VmGuestMarkers)
             {
-                using var key = Registry.LocalMachine.OpenSubKey(path);
+                using var key = Registry.LocalMachine?.OpenSubKey(path);
                 if (key is not null)
                 {
                     state.VmRegistryMarkers.Add(name);

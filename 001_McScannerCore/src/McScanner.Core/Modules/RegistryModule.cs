@@ -227,7 +227,7 @@ public sealed class RegistryModule : ScanModuleBase
     private void ScanAssociationsAndIfeo()
     {
         foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
-        using (var openKey = hive.OpenSubKey(@"Software\Classes\jarfile\shell\open\command"))
+        using (var openKey = hive?.OpenSubKey(@"Software\Classes\jarfile\shell\open\command"))
         {
             if (openKey?.GetValue(null) is not string command) continue;
             var verdict = RegistryAnalyzer.ClassifyJarAssociation(command);
@@ -242,7 +242,7 @@ public sealed class RegistryModule : ScanModuleBase
         }
 
         foreach (var java in new[] { "java.exe", "javaw.exe" })
-        using (var ifeo = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\" + java))
+        using (var ifeo = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\" + java))
         {
             if (ifeo?.GetValue("Debugger") is not string debugger || string.IsNullOrWhiteSpace(debugger)) continue;
             var path = @"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\" + java;
