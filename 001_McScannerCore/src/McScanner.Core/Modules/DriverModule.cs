@@ -167,7 +167,7 @@ public sealed class DriverModule : ScanModuleBase
 
         Try("sürücü servisleri", () =>
         {
-            using var services = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services", false);
+            using var services = Registry.LocalMachine?.OpenSubKey(@"SYSTEM\CurrentControlSet\Services", false);
             if (services is null)
             {
                 return;

@@ -215,11 +215,6 @@ public sealed class KernelTelemetryModule : ScanModuleBase
     /// <summary>Sürücü portuna bağlanır; port yoksa (sürücü yüklü değil) null.</summary>
     private static SafeFileHandle? Connect()
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("Minifilter iletişim portu (fltlib) yalnız Windows'ta açılır.");
-        }
-
         int hr = FilterConnectCommunicationPort(KernelTelemetryProtocol.PortName, 0, 0, 0, 0, out var port);
         if (hr is HResultFileNotFound or HResultPathNotFound)
         {

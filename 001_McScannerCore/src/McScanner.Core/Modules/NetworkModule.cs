@@ -159,11 +159,6 @@ public sealed class NetworkModule : ScanModuleBase
     /// <summary>Bağlantı tablosunu ham baytlar olarak okur (tampon yetmezse büyütüp yeniden sorar).</summary>
     private static byte[] ReadTable(int family, bool udp)
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("Bağlantı tabloları (iphlpapi) yalnız Windows'ta okunur.");
-        }
-
         int size = 0;
         byte[]? table = null;
         for (int attempt = 0; attempt < 5; attempt++)
@@ -188,12 +183,8 @@ public sealed class NetworkModule : ScanModuleBase
     /// <summary>Kullanıcının proxy sunucusu; <c>ProxyEnable</c> kapalıysa null.</summary>
     private static string? ReadProxyServer()
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("Proxy ayarı (kayıt defteri) yalnız Windows'ta okunur.");
-        }
-
-        using var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", false);
+        using var user = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default);
+        using var key = user.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings", false);
         return key?.GetValue("ProxyEnable") is int enabled && enabled != 0 ? key.GetValue("ProxyServer") as string : null;
     }
 }

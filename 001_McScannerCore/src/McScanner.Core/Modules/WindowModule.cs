@@ -175,11 +175,6 @@ public sealed class WindowModule : ScanModuleBase
 
     private static List<WindowInfo> EnumerateWindows()
     {
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("Pencere listesi (user32 EnumWindows) yalnız Windows'ta okunur.");
-        }
-
         var handles = new List<nint>();
         if (!EnumWindows((hwnd, _) => { handles.Add(hwnd); return true; }, 0))
         {
