@@ -20,7 +20,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using McScanner.Core.Distribution;
-using McScanner.Core.Storage;
 
 namespace McScanner.Client;
 

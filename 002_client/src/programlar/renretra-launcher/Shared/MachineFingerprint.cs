@@ -27,7 +27,7 @@ public static class MachineFingerprint
 				.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", writable: false);
 			return key?.GetValue("MachineGuid") as string;
 		}
-		catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+		catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
 		{
 			return null;
 		}
@@ -40,6 +40,6 @@ public static class MachineFingerprint
 			using var identity = WindowsIdentity.GetCurrent();
 			return identity.User?.Value;
 		}
-		catch (System.Security.SecurityException) { return null; }
+		catch (Exception ex) when (ex is System.Security.SecurityException or PlatformNotSupportedException) { return null; }
 	}
 }
