@@ -77,8 +77,8 @@ public class KernelTelemetryTests
         var findings = Evaluate(events, KernelTelemetryProtocol.ParseStats(Stats(dropped: 3)), Java(4242, At.LocalDateTime.AddMinutes(-5)));
 
         var dll = Assert.Single(findings, f => !f.IsDiagnostic && f.Severity > Severity.Info);
-        Assert.Equal("Java sürecine bilinmeyen modül yüklenmiş: x7f3.dll", dll.Title);
-        Assert.Equal((Severity.High, 4242, At), (dll.Severity, dll.Evidence.Pid, dll.EventTime));
+        Assert.Equal("Java sürecine yüklenmiş: Temp dizininden yüklenmiş imzası doğrulanamayan modül: x7f3.dll", dll.Title);
+        Assert.Equal((Severity.Medium, 4242, At), (dll.Severity, dll.Evidence.Pid, dll.EventTime));
         Assert.Equal(@"C:\Users\p\AppData\Local\Temp\x7f3.dll", dll.Evidence.Path);
         Assert.Equal("dosya yok", dll.Evidence.SignatureStatus);
         Assert.Equal(EvidenceTier.A, new FindingContextResolver().ResolveAsync(dll, new FindingContext { JavaPids = new() { 4242 } }).Result);

@@ -65,12 +65,13 @@ public class SignatureDatabaseTests
             "net/wurstclient/zoom/ZoomKey.class",            // benign (LegitMods)
             "\tat net/wurstclient/WurstClient.initialize(X.java:1)",
             "org/notnet/wurstclient/Foo.class",               // not at a segment boundary
+            "META-INF/versions/9/net/wurstclient/Shaded.class",   // at a segment boundary deeper in the path
             "",
         }).ToList();
 
         var hit = Assert.Single(hits);
         Assert.Equal("wurst-cp", hit.Signature.Id);
-        Assert.Equal(2, hit.Count);
+        Assert.Equal(3, hit.Count);
         Assert.Equal("net/wurstclient/hacks/KillauraHack.class", hit.SampleEntry);
         Assert.Empty(Db.MatchClassPaths(new[] { "net/wurstclient/glass/Pane.class" }));
     }

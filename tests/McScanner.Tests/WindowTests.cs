@@ -53,7 +53,7 @@ public class WindowTests
     }
 
     [Fact]
-    public void Evaluate_SeparatesTrustedJavaSmallAndOffscreenWindows_AndMatchesTitlesOfEveryWindow()
+    public void Evaluate_SeparatesTrustedJavaSmallAndOffscreenWindows_AndMatchesTitlesOfInterestingWindowsOnly()
     {
         var owners = new Dictionary<int, WindowOwner>
         {
@@ -68,7 +68,8 @@ public class WindowTests
             Window(2, "ClickGUI", "ImGui Platform", Topmost | Layered | ClickThrough),
             Window(3, "", "small", Topmost | Layered | ClickThrough, 0, 0, 400, 300),
             Window(4, "", "ghost", Topmost, -5000, -5000, -4000, -4000),
-            Window(5, "Cheat Engine 7.5", "Window", 0));
+            Window(5, "Cheat Engine 7.5", "Window", Topmost),
+            Window(6, "Cheat Engine indir - Tarayıcı", "Chrome_WidgetWin_1", 0));
 
         var titles = findings.Where(f => f.Title != "Pencere özeti").Select(f => (f.Title, f.Severity)).ToList();
         Assert.Equal(new[]
@@ -81,6 +82,6 @@ public class WindowTests
         }, titles);
         var signature = Assert.Single(findings, f => f.SignatureId == "window.cheatengine");
         Assert.Equal(5, signature.Evidence.Pid);
-        Assert.Contains(findings, f => f.Title == "Pencere özeti" && f.Description.Contains("5 tanesi"));
+        Assert.Contains(findings, f => f.Title == "Pencere özeti" && f.Description.Contains("6 tanesi"));
     }
 }

@@ -84,7 +84,7 @@ public sealed class SignatureDatabase
         for (int at = line.IndexOf(prefix, StringComparison.Ordinal); at >= 0; at = line.IndexOf(prefix, at + 1, StringComparison.Ordinal))
         {
             var before = at == 0 ? ' ' : line[at - 1];
-            if (char.IsLetterOrDigit(before) || before is '_' or '$' or '/' or '.') continue;
+            if (char.IsLetterOrDigit(before) || before is '_' or '$' or '.') continue;
             if (!LegitMods.IsBenignClassPath(line[at..])) return true;
         }
         return false;

@@ -23,7 +23,7 @@ public sealed class Whitelist
     public static Whitelist CreateDefault() => new(
         new[]
         {
-            "Microsoft Corporation", "Microsoft Windows", "Microsoft Windows Publisher", "Microsoft Windows Hardware Compatibility Publisher",
+            "Microsoft Corporation", "Microsoft Windows", "Microsoft Windows Publisher",
             "NVIDIA Corporation", "Advanced Micro Devices, Inc.", "Advanced Micro Devices INC.", "Intel Corporation", "Intel(R) Corporation",
             "Oracle America, Inc.", "Eclipse.org Foundation, Inc.", "Azul Systems, Inc.", "Amazon.com Services LLC", "BellSoft",
             "Mojang AB", "Discord Inc.", "Valve Corp.", "Google LLC", "Mozilla Corporation", "Realtek Semiconductor Corp.",

@@ -303,7 +303,7 @@ public sealed class ExecutionEvidenceModule : ScanModuleBase
             throw new InvalidDataException("MAM başlığı bozuk.");
         }
 
-        var status = RtlGetCompressionWorkSpaceSize(CompressionFormatXpressHuff, out var workspaceSize, out _);
+        var status = RtlGetCompressionWorkSpaceSize(CompressionFormatXpressHuff, out _, out var workspaceSize);
         if (status != 0)
         {
             throw new InvalidDataException($"RtlGetCompressionWorkSpaceSize: NTSTATUS 0x{status:X8}");

@@ -53,7 +53,7 @@ public sealed partial class InjectionModule
                 functionsChecked++;
 
                 if (GameIntegrityAnalyzer.DetectInlineHook(memory.AsSpan(0, length), bytes.AsSpan(offset, length), address, ReadPointer)
-                    is not { } hook) continue;
+                    is not { Target: not 0 } hook) continue;
                 long target = FollowDetour(handle, hook.Target, ReadPointer);
                 var owner = images.FirstOrDefault(i => i.ToRange().Contains(target))?.Path;
                 var signature = owner is null || GameIntegrityAnalyzer.IsKnownOverlayModule(owner) ? null : Context.Authenticode.Verify(owner);
@@ -137,12 +137,13 @@ public sealed partial class InjectionModule
         var entries = GameIntegrityAnalyzer.ParseUnloadTrace(trace.Buffer, trace.ElementSize, trace.Count)
             .GroupBy(m => m.Name, StringComparer.OrdinalIgnoreCase).ToList();
         var reported = entries.Where(g => !GameIntegrityAnalyzer.IsKnownDriverModule(g.Key) && !IsInDriverStore(g.Key)
+                                          && !InjectionAnalyzer.IsKnownNativeLibrary(g.Key)
                                           && !(javaHome is not null && FileExists(Path.Combine(javaHome, "bin", g.Key))))
             .ToList();
         if (reported.Count == 0) return entries.Count;
 
         bool foreign = reported.Any(g => !FileExists(Path.Combine(Environment.SystemDirectory, g.Key)));
-        Add(foreign ? Severity.Medium : Severity.Low, "Oyun sürecine yüklenip çıkarılmış DLL",
+        Add(foreign ? Severity.Medium : Severity.Info, "Oyun sürecine yüklenip çıkarılmış DLL",
             $"{process.Name} (PID {process.Pid}) içine {reported.Count} DLL yüklenmiş ve sonra çıkarılmış (ntdll unload kaydı). " +
             (foreign
                 ? "Aralarında Windows'a ait olmayanlar var: işini yapıp kendini boşaltan bir enjeksiyon ya da tarama öncesi " +

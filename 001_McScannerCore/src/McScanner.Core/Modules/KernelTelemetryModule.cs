@@ -98,6 +98,7 @@ public sealed class KernelTelemetryModule : ScanModuleBase
     public void Evaluate(IReadOnlyList<KernelEvent> events, KernelStats? stats, IReadOnlyList<ProcessInfo> processes,
         CancellationToken ct)
     {
+        var gameRoots = MinecraftLocator.GameRoots(Options);
         var byPid = new Dictionary<int, ProcessInfo>();
         foreach (var process in processes)
         {
@@ -182,23 +183,30 @@ public sealed class KernelTelemetryModule : ScanModuleBase
                     $"{java.Name} (PID {java.Pid}) içine imza veritabanıyla eşleşen modül yüklendi ({entry.Client}).",
                     NewEvidence(), ev.Time);
             }
-            if (matched || PathUtil.Classify(path) == PathZone.Windows || InjectionAnalyzer.IsKnownNativeLibrary(path))
+            if (matched)
             {
                 continue;
             }
 
+            // M3'ün modül kuralları: JRE, oyun dizini, Windows, güvenilir imza ve bilinen yerel kütüphaneler bulgu değildir.
             var signature = Context.Authenticode.Verify(path);
-            if (signature.IsValid && Context.Whitelist.IsTrustedSigner(signature.Signer))
+            var zone = PathUtil.Classify(path);
+            var javaHome = Path.GetDirectoryName(Path.GetDirectoryName(java.Path));
+            var assessment = InjectionAnalyzer.ClassifyModule(new ModuleFacts(
+                path, signature.State, signature.IsValid && Context.Whitelist.IsTrustedSigner(signature.Signer),
+                InJavaHome: javaHome is not null && PathUtil.IsUnder(path, javaHome),
+                InGameRoot: gameRoots.Any(root => PathUtil.IsUnder(path, root)),
+                InWindows: zone == PathZone.Windows, InProgramFiles: zone == PathZone.ProgramFiles, InTemp: zone == PathZone.Temp,
+                KnownNative: InjectionAnalyzer.IsKnownNativeLibrary(path)));
+            if (assessment.Severity is not { } severity || assessment.Verdict is ModuleVerdict.KnownNativeLibrary or ModuleVerdict.TrustedOverlay)
             {
                 continue;
             }
             var evidence = NewEvidence();
             evidence.SignatureStatus = File.Exists(path) ? signature.Display : "dosya yok";
             evidence.Signer = signature.Signer;
-            Add(PathUtil.IsUserWritable(path) ? Severity.High : Severity.Medium,
-                "Java sürecine bilinmeyen modül yüklenmiş: " + name,
-                $"{java.Name} (PID {java.Pid}) içine Windows dışından, bilinen bir oyun kütüphanesi olmayan ve güvenilir imzası "
-                + "bulunmayan bir modül yüklendi. Sürücü kaydı sonradan çıkarılmış (unload) modülleri de gösterir.",
+            Add(severity, "Java sürecine yüklenmiş: " + assessment.Title,
+                $"{java.Name} (PID {java.Pid}): {assessment.Description} Sürücü kaydı sonradan çıkarılmış (unload) modülleri de gösterir.",
                 evidence, null, ev.Time);
         }
 

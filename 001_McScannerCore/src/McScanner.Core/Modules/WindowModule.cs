@@ -143,6 +143,11 @@ public sealed class WindowModule : ScanModuleBase
             ct.ThrowIfCancellationRequested();
 
             var owner = ownerOf(window.Pid);
+            if (!WindowAnalyzer.IsInteresting(window, owner.IsJava))
+            {
+                continue;
+            }
+            examined.Add(window);
             foreach (var entry in WindowAnalyzer.MatchSignatures(Signatures, window))
             {
                 AddSignature(entry,
@@ -150,12 +155,6 @@ public sealed class WindowModule : ScanModuleBase
                     $"{owner.ProcessName ?? "Bilinmeyen süreç"} (PID {window.Pid}) sürecinin penceresi imza veritabanıyla eşleşti ({entry.Client}).",
                     NewEvidence(window, owner));
             }
-
-            if (!WindowAnalyzer.IsInteresting(window, owner.IsJava))
-            {
-                continue;
-            }
-            examined.Add(window);
             foreach (var verdict in WindowAnalyzer.Evaluate(window, owner, screen))
             {
                 verdictCount++;

@@ -8,22 +8,22 @@ namespace McScanner.Core.Native;
 /// <summary>Yol yardımcıları: NT yolu çevirisi, konum sınıflaması, kapsama ve kısaltma.</summary>
 public static class PathUtil
 {
-    // Özelden genele: ilk eşleşen bölge kazanır. Her bölge hem makinenin bilinen klasörleriyle
+    // Özelden genele: ilk eşleşen bölge kazanır. Her bölge hem makinenin (bir kez okunan) bilinen klasörleriyle
     // hem de Windows'un olağan düzeniyle (yolun kendi sürücüsünde) eşlenir.
-    private static readonly (PathZone Zone, Regex Layout, Func<IEnumerable<string?>> Roots)[] Zones =
+    private static readonly (PathZone Zone, Regex Layout, string?[] Roots)[] Zones =
     {
         (PathZone.Temp, Layout(@"(windows\\temp|users\\[^\\]+\\appdata\\local\\temp)\\"),
-            () => new[] { Path.GetTempPath(), Environment.GetEnvironmentVariable("TEMP"), Environment.GetEnvironmentVariable("TMP") }),
-        (PathZone.Downloads, Layout(@"users\\[^\\]+\\downloads\\"), () => new[] { Profile("Downloads") }),
-        (PathZone.Desktop, Layout(@"users\\[^\\]+\\(onedrive[^\\]*\\)?desktop\\"), () => new[] { Folder(Environment.SpecialFolder.DesktopDirectory) }),
+            new[] { Path.GetTempPath(), Environment.GetEnvironmentVariable("TEMP"), Environment.GetEnvironmentVariable("TMP") }),
+        (PathZone.Downloads, Layout(@"users\\[^\\]+\\downloads\\"), new[] { Profile("Downloads") }),
+        (PathZone.Desktop, Layout(@"users\\[^\\]+\\(onedrive[^\\]*\\)?desktop\\"), new[] { Folder(Environment.SpecialFolder.DesktopDirectory) }),
         (PathZone.AppData, Layout(@"users\\[^\\]+\\appdata\\"),
-            () => new[] { Folder(Environment.SpecialFolder.ApplicationData), Folder(Environment.SpecialFolder.LocalApplicationData) }),
-        (PathZone.Documents, Layout(@"users\\[^\\]+\\(onedrive[^\\]*\\)?documents\\"), () => new[] { Folder(Environment.SpecialFolder.MyDocuments) }),
-        (PathZone.ProgramData, Layout(@"programdata\\"), () => new[] { Folder(Environment.SpecialFolder.CommonApplicationData) }),
+            new[] { Folder(Environment.SpecialFolder.ApplicationData), Folder(Environment.SpecialFolder.LocalApplicationData) }),
+        (PathZone.Documents, Layout(@"users\\[^\\]+\\(onedrive[^\\]*\\)?documents\\"), new[] { Folder(Environment.SpecialFolder.MyDocuments) }),
+        (PathZone.ProgramData, Layout(@"programdata\\"), new[] { Folder(Environment.SpecialFolder.CommonApplicationData) }),
         (PathZone.ProgramFiles, Layout(@"program files( \(x86\))?\\"),
-            () => new[] { Folder(Environment.SpecialFolder.ProgramFiles), Folder(Environment.SpecialFolder.ProgramFilesX86) }),
-        (PathZone.Windows, Layout(@"windows\\"), () => new[] { Folder(Environment.SpecialFolder.Windows) }),
-        (PathZone.UserProfile, Layout(@"users\\[^\\]+\\"), () => new[] { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) }),
+            new[] { Folder(Environment.SpecialFolder.ProgramFiles), Folder(Environment.SpecialFolder.ProgramFilesX86) }),
+        (PathZone.Windows, Layout(@"windows\\"), new[] { Folder(Environment.SpecialFolder.Windows) }),
+        (PathZone.UserProfile, Layout(@"users\\[^\\]+\\"), new[] { Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) }),
     };
 
     public static PathZone Classify(string? path)
@@ -32,7 +32,7 @@ public static class PathUtil
         var normalized = Normalize(path) + "\\";
         foreach (var (zone, layout, roots) in Zones)
         {
-            if (layout.IsMatch(normalized) || roots().Any(r => !string.IsNullOrWhiteSpace(r) && IsUnder(path, r!)))
+            if (layout.IsMatch(normalized) || roots.Any(r => !string.IsNullOrWhiteSpace(r) && IsUnder(path, r!)))
                 return zone;
         }
         return PathZone.Other;
@@ -86,7 +86,6 @@ public static class PathUtil
 
     private static IEnumerable<(string Device, string Drive)> DosDevices()
     {
-        if (!OperatingSystem.IsWindows()) yield break;
         var buffer = new StringBuilder(1024);
         foreach (var drive in Environment.GetLogicalDrives())
         {

@@ -44,11 +44,8 @@ internal static class Win32
     [DllImport("psapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern uint GetMappedFileNameW(SafeProcessHandle process, nint address, StringBuilder name, uint size);
 
-    public static nint OpenThread(uint access, bool inherit, uint threadId) =>
-        OperatingSystem.IsWindows() ? OpenThreadNative(access, inherit, threadId) : 0;
-
-    [DllImport("kernel32.dll", EntryPoint = "OpenThread", SetLastError = true)]
-    private static extern nint OpenThreadNative(uint access, bool inherit, uint threadId);
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern nint OpenThread(uint access, bool inherit, uint threadId);
 
     [DllImport("ntdll.dll")]
     public static extern int NtQueryInformationThread(nint thread, int infoClass, out nint info, int length, nint returnLength);
@@ -56,11 +53,8 @@ internal static class Win32
     [DllImport("kernel32.dll", SetLastError = true)]
     public static extern bool CloseHandle(nint handle);
 
-    public static nint GetModuleHandleW(string module) =>
-        OperatingSystem.IsWindows() ? GetModuleHandleNative(module) : 0;
-
-    [DllImport("kernel32.dll", EntryPoint = "GetModuleHandleW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint GetModuleHandleNative(string module);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern nint GetModuleHandleW(string module);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Ansi, SetLastError = true)]
     public static extern nint GetProcAddress(nint module, string name);
