@@ -1,6 +1,6 @@
 // Stand-in for QuestPDF (the PDF layout library PdfReportBuilder is written for), which no registry here serves.
 // It holds only the types and members McScanner.Core/Reporting/PdfReportBuilder.cs calls, and behind them a plain
-// layout engine (Layout.cs) that writes the PDF through PDFsharp 6.2.4 with a font found on the machine (Fonts.cs).
+// layout engine (Layout.cs) that writes the PDF through PDFsharp 6.2.4 with a font found on the machine (FontFinder.cs).
 using PdfSharp.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;

@@ -76,7 +76,7 @@ public static class Program
 		if (host == UiHost.Webview)
 		{
 			splash?.Status("Hazırlanıyor…");
-			closeWindow = MainWindow.Show(url, session.NotifyWindowClosed);
+			closeWindow = MainWindow.Show(url, session.NotifyWindowClosed, () => session.BrowserFallback = true);
 		}
 		else if (host == UiHost.Browser)
 		{

@@ -39,11 +39,12 @@ public sealed class LauncherSession
 	private readonly HashSet<string> _disabledIds;
 	private List<LiveModule> _live;
 	private Task _work = Task.CompletedTask;
+	private Task _flush = Task.CompletedTask;
 	private int _findingCount;
 	private DateTimeOffset? _lastSeen;
 	private DateTimeOffset? _exitRequestedAt;
-	private bool _watchdogTripped;
-	private bool _windowClosed;
+	private volatile bool _watchdogTripped;
+	private volatile bool _windowClosed;
 
 	public LauncherSession(LauncherOptions options, UploadClient upload, UploadQueue queue)
 	{
@@ -63,7 +64,7 @@ public sealed class LauncherSession
 	public LauncherOptions Options { get; }
 
 	/// <summary>The page is shown in the browser because the app window is not available.</summary>
-	public bool BrowserFallback { get; init; }
+	public bool BrowserFallback { get; set; }
 
 	/// <summary>The per-launch token every API call must carry.</summary>
 	public string Token { get; }
@@ -95,14 +96,17 @@ public sealed class LauncherSession
 	public string? ReportText { get; private set; }
 
 	/// <summary>The page has polled at least once.</summary>
-	public bool PageSeen => _lastSeen is not null;
+	public bool PageSeen { get { lock (_gate) return _lastSeen is not null; } }
 
 	private bool Busy => Phase is LauncherPhase.Scanning or LauncherPhase.Uploading;
 
 	public bool CheckToken(string? token) =>
 		token is not null && CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(token), Encoding.UTF8.GetBytes(Token));
 
-	public void Heartbeat() => _lastSeen = DateTimeOffset.UtcNow;
+	public void Heartbeat()
+	{
+		lock (_gate) _lastSeen = DateTimeOffset.UtcNow;
+	}
 
 	/// <summary>Scans and uploads the result with <paramref name="code"/>. Returns why it cannot start, or null.</summary>
 	public string? Start(string? code, string? server, PrivacyOptions privacy)
@@ -154,17 +158,23 @@ public sealed class LauncherSession
 			var outcome = await _upload.UploadAsync(server, code, fingerprint, json, CancellationToken.None).ConfigureAwait(false);
 			if (outcome.Success)
 			{
-				ScanId = outcome.ScanId;
-				AddLog(outcome.Message + (outcome.ScanId is null ? "" : " Tarama no: " + outcome.ScanId));
-				Phase = LauncherPhase.Done;
+				lock (_gate)
+				{
+					ScanId = outcome.ScanId;
+					AddLog(outcome.Message + (outcome.ScanId is null ? "" : " Tarama no: " + outcome.ScanId));
+					Phase = LauncherPhase.Done;
+				}
 			}
 			else if (outcome.Transient)
 			{
 				_queue.Save(new QueuedUpload { Server = server.ToString(), Code = code, Json = json, LastError = outcome.Message });
-				Queued = true;
-				Error = outcome.Message;
-				AddLog(outcome.Message + " Sonuç kuyruğa alındı; program bir sonraki açılışta yeniden gönderecek.");
-				Phase = LauncherPhase.Done;
+				lock (_gate)
+				{
+					Queued = true;
+					Error = outcome.Message;
+					AddLog(outcome.Message + " Sonuç kuyruğa alındı; program bir sonraki açılışta yeniden gönderecek.");
+					Phase = LauncherPhase.Done;
+				}
 			}
 			else
 			{
@@ -182,10 +192,14 @@ public sealed class LauncherSession
 		try
 		{
 			var result = await ScanAsync(null).ConfigureAwait(false);
-			ReportText = ReportExporter.ToText(result);
-			LocalScore = result.Score;
-			LocalResult = result;
-			Phase = LauncherPhase.Done;
+			var text = ReportExporter.ToText(result);
+			lock (_gate)
+			{
+				ReportText = text;
+				LocalScore = result.Score;
+				LocalResult = result;
+				Phase = LauncherPhase.Done;
+			}
 		}
 		catch (Exception ex)
 		{
@@ -195,9 +209,12 @@ public sealed class LauncherSession
 
 	private void Fail(string message)
 	{
-		Error = message;
-		AddLog(message);
-		Phase = LauncherPhase.Failed;
+		lock (_gate)
+		{
+			Error = message;
+			AddLog(message);
+			Phase = LauncherPhase.Failed;
+		}
 	}
 
 	private async Task<ScanResult> ScanAsync(Action<ScanProgress>? progress)
@@ -229,7 +246,12 @@ public sealed class LauncherSession
 
 	/// <summary>Sends each queued upload again. One that lands, or that the server refuses for good,
 	/// leaves the queue; one that fails again stays for the next start.</summary>
-	public async Task FlushQueueAsync(CancellationToken ct)
+	public Task FlushQueueAsync(CancellationToken ct)
+	{
+		lock (_gate) return _flush = Task.Run(() => SendQueuedAsync(ct));
+	}
+
+	private async Task SendQueuedAsync(CancellationToken ct)
 	{
 		var items = _queue.Load();
 		if (items.Count == 0) return;
@@ -282,27 +304,35 @@ public sealed class LauncherSession
 	}
 
 	/// <summary>The page has been seen and has been silent for <paramref name="timeout"/> with no scan
-	/// running: the launcher may go.</summary>
+	/// or queue flush running: the launcher may go.</summary>
 	public void CheckWatchdog(DateTimeOffset now, TimeSpan timeout)
 	{
-		if (_lastSeen is { } seen && !Busy && now - seen >= timeout)
-			_watchdogTripped = true;
+		lock (_gate)
+			if (_lastSeen is { } seen && !Busy && _flush.IsCompleted && now - seen >= timeout)
+				_watchdogTripped = true;
 	}
 
 	/// <summary>The page asked to exit (its exit button, or it was closed).</summary>
-	public void RequestExit() => _exitRequestedAt = DateTimeOffset.UtcNow;
+	public void RequestExit()
+	{
+		lock (_gate) _exitRequestedAt = DateTimeOffset.UtcNow;
+	}
 
 	/// <summary>The app window was closed by the user.</summary>
 	public void NotifyWindowClosed() => _windowClosed = true;
 
-	public bool ShouldExit(DateTimeOffset now) =>
-		_windowClosed || _watchdogTripped ||
-		(_exitRequestedAt is { } asked && !(_lastSeen > asked) && now - asked >= ExitGrace);
+	public bool ShouldExit(DateTimeOffset now)
+	{
+		lock (_gate)
+			return _windowClosed || _watchdogTripped ||
+				(_exitRequestedAt is { } asked && !(_lastSeen > asked) && now - asked >= ExitGrace);
+	}
 
-	/// <summary>Waits for the scan or upload under way.</summary>
+	/// <summary>Waits for the scan or upload under way, and for the queue's flush; a flush that was
+	/// cancelled or failed does not fail the wait (WhenAny).</summary>
 	public Task WaitAsync()
 	{
-		lock (_gate) return _work;
+		lock (_gate) return Task.WhenAll(_work, Task.WhenAny(_flush));
 	}
 
 	private void AddLog(string line)

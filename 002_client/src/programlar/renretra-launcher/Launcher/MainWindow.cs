@@ -13,12 +13,13 @@ public static class MainWindow
 	private const string ClassName = "renretra.main";
 
 	/// <summary>Opens the window on <paramref name="url"/>; <paramref name="onClosed"/> runs when the
-	/// user closes it. Returns the action that closes it.</summary>
-	public static Action Show(string url, Action onClosed)
+	/// user closes it; <paramref name="onFallback"/> when the page goes to the browser instead.
+	/// Returns the action that closes it.</summary>
+	public static Action Show(string url, Action onClosed, Action onFallback)
 	{
 		nint window = 0;
 		using var ready = new ManualResetEventSlim();
-		var thread = new Thread(() => Run(url, onClosed, h => { window = h; ready.Set(); }))
+		var thread = new Thread(() => Run(url, onClosed, onFallback, h => { window = h; ready.Set(); }))
 		{
 			IsBackground = true,
 			Name = "renretra-window",
@@ -29,7 +30,7 @@ public static class MainWindow
 		return () => { if (window != 0) PostMessageW(window, WM_CLOSE, 0, 0); };
 	}
 
-	private static void Run(string url, Action onClosed, Action<nint> created)
+	private static void Run(string url, Action onClosed, Action onFallback, Action<nint> created)
 	{
 		CoreWebView2Controller? controller = null;
 		var notify = true;
@@ -41,11 +42,12 @@ public static class MainWindow
 			controller.Bounds = new System.Drawing.Rectangle(0, 0, r.Right - r.Left, r.Bottom - r.Top);
 		}
 
-		// The WebView2 could not be started after all: the page opens in the browser instead and
+		// The window or its WebView2 could not be started after all: the page opens in the browser instead and
 		// the launcher goes on as it does there.
 		void Fallback()
 		{
 			notify = false;
+			onFallback();
 			try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
 			catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { }
 			DestroyWindow(window);
@@ -72,7 +74,7 @@ public static class MainWindow
 		{
 			created(window);
 		}
-		if (window == 0) return;
+		if (window == 0) { Fallback(); return; }
 
 		var dataFolder = Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "renretra", "WebView2");

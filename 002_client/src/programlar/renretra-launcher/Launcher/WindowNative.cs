@@ -89,9 +89,6 @@ internal static class WindowNative
 	public static extern void PostQuitMessage(int code);
 
 	[DllImport("user32.dll")]
-	public static extern bool ShowWindow(nint hwnd, int show);
-
-	[DllImport("user32.dll")]
 	public static extern bool DestroyWindow(nint hwnd);
 
 	[DllImport("user32.dll")]
