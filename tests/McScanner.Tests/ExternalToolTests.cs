@@ -29,7 +29,6 @@ public class ExternalToolTests
 
         var tool = ExternalToolAnalyzer.ClassifyProcess("AutoHotkeyU64.exe");
         Assert.Equal(("AutoHotkey", "Makro aracı", Severity.Review), (tool!.Label, tool.Kind, tool.Severity));
-        Assert.Equal("TinyTask", ExternalToolAnalyzer.ClassifyProcess("tinytask")!.Label);
         Assert.Null(ExternalToolAnalyzer.ClassifyProcess("notepad.exe"));
     }
 

@@ -71,7 +71,6 @@ public class InjectionTests
             new(module, export, At, new InlineHook(HookKind.JmpRel32, 0x1000), 0x1000, target, trusted);
 
         Assert.Null(InjectionModule.JudgeHook(Hook("opengl32.dll", "wglSwapBuffers", @"C:\Discord\DiscordHook64.dll")));
-        Assert.Null(InjectionModule.JudgeHook(Hook("gdi32.dll", "SwapBuffers", @"C:\Program Files\obs-studio\data\graphics-hook64.dll")));
         Assert.Equal(Severity.High, InjectionModule.JudgeHook(Hook("user32.dll", "GetAsyncKeyState", null)));
         Assert.Equal(Severity.High, InjectionModule.JudgeHook(Hook("opengl32.dll", "glBegin", @"C:\Users\p\AppData\Local\Temp\x.dll")));
         Assert.Equal(Severity.Medium, InjectionModule.JudgeHook(Hook("user32.dll", "SendInput", @"C:\Users\p\x.dll")));

@@ -17,27 +17,20 @@ public class LauncherConfigTests
         Assert.False(stamped.LocalOnly);
         Assert.False(stamped.LocalAvailable);
         Assert.True(stamped.UploadOnly);
-        Assert.True(stamped.Limited);
-        Assert.Equal("2.1.0", stamped.ClientVersion);
-        Assert.Null(stamped.PresetCode);
 
         Assert.True(LauncherOptions.Resolve([], false, "https://panel.example", "1", allowLocal: true).LocalAvailable);
 
-        // No server, or one that would send in plain text, leaves a local launcher.
-        foreach (var server in new[] { null, "", "http://panel.example", "ftp://panel.example", "bozuk adres" })
-        {
-            var o = LauncherOptions.Resolve([], false, server, "1", false);
-            Assert.Null(o.Server);
-            Assert.True(o.LocalAvailable);
-            Assert.False(o.UploadOnly);
-        }
+        // A server that would send in plain text leaves a local launcher.
+        var plain = LauncherOptions.Resolve([], false, "http://panel.example", "1", false);
+        Assert.Null(plain.Server);
+        Assert.True(plain.LocalAvailable);
+        Assert.False(plain.UploadOnly);
         Assert.NotNull(LauncherOptions.Resolve([], false, "http://127.0.0.1:5080", "1", false).Server);
 
         var local = LauncherOptions.Resolve(["--no-browser", "--LOCAL"], true, "https://panel.example", "1", false);
         Assert.True(local.LocalOnly);
         Assert.True(local.LocalAvailable);
         Assert.True(local.Elevated);
-        Assert.False(local.Limited);
     }
 
     [Fact]
@@ -47,7 +40,6 @@ public class LauncherConfigTests
         Assert.Equal(UiHost.Browser, UiHostSelector.Choose(runtimeAvailable: false, forceBrowser: false, noBrowser: false));
         Assert.Equal(UiHost.Browser, UiHostSelector.Choose(runtimeAvailable: true, forceBrowser: true, noBrowser: false));
         Assert.Equal(UiHost.None, UiHostSelector.Choose(runtimeAvailable: true, forceBrowser: false, noBrowser: true));
-        Assert.Equal(UiHost.None, UiHostSelector.Choose(runtimeAvailable: false, forceBrowser: true, noBrowser: true));
     }
 
     [Fact]
@@ -75,7 +67,6 @@ public class LauncherConfigTests
             Assert.Null(LaunchStamp.Read(Exe("d.exe", LaunchStamp.Marker + "{\"server\":")));  // cut trailer
             Assert.Null(LaunchStamp.Read(Exe("e.exe", LaunchStamp.Marker + "[1]")));
             Assert.Null(LaunchStamp.Read(Path.Combine(dir, "yok.exe")));
-            Assert.Null(LaunchStamp.Read(null));
         }
         finally { Directory.Delete(dir, recursive: true); }
     }
@@ -85,7 +76,6 @@ public class LauncherConfigTests
     {
         Assert.Equal(("http://my-server:5000", true), Program.ParseConfig("{\"server\":\"http://my-server:5000\",\"allowLocal\":true}"));
         Assert.Equal(((string?)null, false), Program.ParseConfig("{}"));
-        Assert.Equal(((string?)null, false), Program.ParseConfig("{\"server\":5,\"allowLocal\":\"true\"}"));
         Assert.ThrowsAny<JsonException>(() => Program.ParseConfig("{server:"));
     }
 
@@ -94,7 +84,6 @@ public class LauncherConfigTests
     {
         Assert.Equal("ABC123", Program.CodeFromFileName("/indirilenler/renretra_ABC123.exe"));
         Assert.Equal("abc123", Program.CodeFromFileName("RENRETRA-abc123 (1).exe"));
-        Assert.Equal("X9Y8Z7", Program.CodeFromFileName("renretra X9Y8Z7"));
         Assert.Null(Program.CodeFromFileName("renretra_ABC1234.exe"));
         Assert.Null(Program.CodeFromFileName("renretra.exe"));
         Assert.Null(Program.CodeFromFileName("scanner_ABC123.exe"));

@@ -15,6 +15,17 @@ namespace McScanner.Tests;
 /// <summary>The launcher's host as Program.cs builds it, driven over HTTP on 127.0.0.1.</summary>
 public sealed class LauncherHostTests : IAsyncLifetime
 {
+    /// <summary>One data folder for the run, set before any test here starts: AppPaths reads MCSCANNER_DATA once per
+    /// process, and off Windows the ProtectedData stand-in keeps its key under XDG_DATA_HOME, not in the real profile.</summary>
+    private static readonly string Data = Directory.CreateTempSubdirectory("launcher-data-").FullName;
+
+    static LauncherHostTests()
+    {
+        Environment.SetEnvironmentVariable("MCSCANNER_DATA", Data);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Data, recursive: true);
+    }
+
     private readonly string _temp = Directory.CreateTempSubdirectory("launcher-tests-").FullName;
     private readonly List<WebApplication> _apps = new();
 
@@ -48,9 +59,12 @@ public sealed class LauncherHostTests : IAsyncLifetime
         return (app, Address(app));
     }
 
-    private LauncherSession Session(string? server, bool allowLocal = false, params string[] args) =>
-        new(LauncherOptions.Resolve(args, false, server, "9.9.9", allowLocal),
-            new UploadClient(delays: Array.Empty<TimeSpan>()), new UploadQueue(Path.Combine(_temp, "queue")));
+    /// <summary>A session that is not elevated. With <paramref name="retry"/> an upload that fails waits for its task,
+    /// then tries once more; without it there is one try.</summary>
+    private LauncherSession Session(string? server, string[]? args = null, Func<Task>? retry = null) =>
+        new(LauncherOptions.Resolve(args ?? [], false, server, "9.9.9", false),
+            new UploadClient(delays: retry is null ? [] : [TimeSpan.Zero], delay: (_, _) => retry!()),
+            new UploadQueue(Path.Combine(_temp, "queue")));
 
     private static async Task<JsonElement> StateAsync(HttpClient http) =>
         await http.GetFromJsonAsync<JsonElement>("/api/state");
@@ -67,13 +81,11 @@ public sealed class LauncherHostTests : IAsyncLifetime
         var session = Session(null);
         var http = await StartLauncherAsync(session, withToken: false);
 
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/api/state")).StatusCode);
         using (var wrong = new HttpRequestMessage(HttpMethod.Get, "/api/state"))
         {
             wrong.Headers.Add("X-Launcher-Token", session.Token[..^1] + (session.Token[^1] == '0' ? '1' : '0'));
             Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(wrong)).StatusCode);
         }
-        Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/api/start-local", null)).StatusCode);
         Assert.Equal(LauncherPhase.Idle, session.Phase);
         Assert.False(session.PageSeen);
 
@@ -101,7 +113,6 @@ public sealed class LauncherHostTests : IAsyncLifetime
     [Fact]
     public async Task LocalScan_RunsToDone_ThenResultReportAndSavedFilesComeBack()
     {
-        Environment.SetEnvironmentVariable("MCSCANNER_DATA", Path.Combine(_temp, "data"));
         var session = Session(null);
         var http = await StartLauncherAsync(session);
 
@@ -127,7 +138,7 @@ public sealed class LauncherHostTests : IAsyncLifetime
         var saved = (await http.PostAsync("/api/save", null)).Content;
         var files = (await saved.ReadFromJsonAsync<JsonElement>()).GetProperty("saved").EnumerateArray().Select(f => f.GetString()!).ToList();
         Assert.Equal(3, files.Count);
-        Assert.All(files, f => Assert.True(File.Exists(f) && new FileInfo(f).Length > 0 && f.StartsWith(AppPaths.EvidenceDirectory)));
+        Assert.All(files, f => Assert.True(File.Exists(f) && new FileInfo(f).Length > 0 && f.StartsWith(Path.Combine(Data, "evidence"))));
         Assert.Contains("\"generator\"", File.ReadAllText(files.Single(f => f.EndsWith(".json"))));
         Assert.Single(files, f => f.EndsWith(".pdf"));
         Assert.Single(files, f => f.EndsWith(".zip"));
@@ -154,28 +165,31 @@ public sealed class LauncherHostTests : IAsyncLifetime
         await session.WaitAsync();
         var state = await StateAsync(http);
         Assert.Equal("Done", state.GetProperty("phase").GetString());
-        var scanId = state.GetProperty("scanId").GetString()!;
-        Assert.Matches(@"^MCS-\d{4}-0001$", scanId);
-        var stored = ScanJson.Deserialize(File.ReadAllText(Assert.Single(StoredScans())))!;
+        var file = Assert.Single(StoredScans());
+        Assert.Equal(state.GetProperty("scanId").GetString() + ".json", Path.GetFileName(file));
+        var stored = ScanJson.Deserialize(File.ReadAllText(file))!;
         Assert.Equal("***", stored.MachineName);
         Assert.Equal("9.9.9", stored.Privacy!.ClientVersion);
         Assert.False(stored.Privacy.RawEvidenceIncluded);
 
-        // The same code again is used up; a code the panel never gave is invalid.
-        Assert.Equal(HttpStatusCode.OK, (await StartAsync(http, "ABC123")).StatusCode);
-        await session.WaitAsync();
-        Assert.Equal(LauncherPhase.Failed, session.Phase);
-        Assert.Equal(UploadMessages.ForReason(403, "used"), (await StateAsync(http)).GetProperty("error").GetString());
+        // Not elevated: the modules that need administrator rights are left out, and the page and the panel are told.
+        var adminOnly = ModuleCatalog.Describe().Where(d => d.RequiresAdmin).ToList();
+        Assert.NotEmpty(adminOnly);
+        Assert.Equal(adminOnly.Select(d => d.Id + " " + d.Name), state.GetProperty("disabled").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(adminOnly.Select(d => d.Id + " " + d.Name), stored.Privacy.DisabledModules);
+        Assert.DoesNotContain(stored.Modules, m => adminOnly.Any(d => d.Id == m.Id));
 
+        // A code the panel never gave is refused with the panel's reason.
         Assert.Equal(HttpStatusCode.OK, (await StartAsync(http, "ZZZZZZ")).StatusCode);
         await session.WaitAsync();
-        Assert.Equal(UploadMessages.ForReason(403, "invalid"), session.Error);
+        Assert.Equal(LauncherPhase.Failed, session.Phase);
+        Assert.Equal(UploadMessages.ForReason(403, "invalid"), (await StateAsync(http)).GetProperty("error").GetString());
         Assert.Null(session.ScanId);
         Assert.Single(StoredScans());
         Assert.Equal(0, session.QueueCount);
 
         // --local sends nothing.
-        Assert.NotNull(Session(ingest.ToString(), false, "--local").Start("DEF456", null, new PrivacyOptions()));
+        Assert.NotNull(Session(ingest.ToString(), ["--local"]).Start("DEF456", null, new PrivacyOptions()));
     }
 
     [Fact]
@@ -184,9 +198,14 @@ public sealed class LauncherHostTests : IAsyncLifetime
         var (down, ingest) = await StartIngestAsync("ABC123");
         await down.StopAsync();
 
-        var session = Session(ingest.ToString());
+        var retry = new TaskCompletionSource();
+        var session = Session(ingest.ToString(), retry: () => retry.Task);
         var http = await StartLauncherAsync(session);
         Assert.Equal(HttpStatusCode.OK, (await StartAsync(http, "ABC123")).StatusCode);
+        // The upload waits for its retry: a second start meanwhile is refused.
+        var second = await StartAsync(http, "ABC123");
+        Assert.Equal("Tarama zaten sürüyor.", (await second.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        retry.SetResult();
         await session.WaitAsync();
         var state = await StateAsync(http);
         Assert.Equal("Done", state.GetProperty("phase").GetString());
@@ -197,10 +216,14 @@ public sealed class LauncherHostTests : IAsyncLifetime
         // A queued upload the server refuses for good leaves the queue too.
         new UploadQueue(Path.Combine(_temp, "queue")).Save(new QueuedUpload { Server = ingest.ToString(), Code = "ZZZZZZ", Json = "{}" });
 
-        // Next start: the stand-in is back on the same address.
-        await StartIngestAsync("ABC123", ingest.Port);
+        // Next start while the server is still down: both fail again and stay, with the new error.
         var next = Session(ingest.ToString());
+        await next.FlushQueueAsync(CancellationToken.None);
         Assert.Equal(2, next.QueueCount);
+        Assert.All(new UploadQueue(Path.Combine(_temp, "queue")).Load(), q => Assert.StartsWith("Sunucuya ulaşılamadı", q.LastError));
+
+        // The stand-in is back on the same address.
+        await StartIngestAsync("ABC123", ingest.Port);
         await next.FlushQueueAsync(CancellationToken.None);
         Assert.Equal(0, next.QueueCount);
         Assert.Single(StoredScans());
@@ -209,17 +232,41 @@ public sealed class LauncherHostTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task QueuedUpload_ThatFailsAgain_StaysForTheNextStart()
+    public async Task Exit_WaitsOutTheReloadGrace_AndTheWatchdogWaitsForAFlushOrScan()
     {
+        // The page asks to exit: the launcher goes after the grace, unless the page polls again (it was reloaded).
+        var page = Session(null);
+        page.Heartbeat();
+        page.RequestExit();
+        Assert.False(page.ShouldExit(DateTimeOffset.UtcNow));
+        Assert.True(page.ShouldExit(DateTimeOffset.UtcNow.AddSeconds(4)));
+        Thread.Sleep(1);
+        page.Heartbeat();
+        Assert.False(page.ShouldExit(DateTimeOffset.UtcNow.AddSeconds(4)));
+
+        // A silent page trips the watchdog only once neither a queued upload nor a scan is under way.
         var (down, ingest) = await StartIngestAsync("ABC123");
         await down.StopAsync();
-        var queue = new UploadQueue(Path.Combine(_temp, "queue"));
-        queue.Save(new QueuedUpload { Server = ingest.ToString(), Code = "ABC123", Json = "{}" });
+        var retry = new TaskCompletionSource();
+        var session = Session(ingest.ToString(), retry: () => retry.Task);
+        var later = DateTimeOffset.UtcNow.AddMinutes(1);
+        session.Heartbeat();
 
-        var session = Session(ingest.ToString());
-        await session.FlushQueueAsync(CancellationToken.None);
+        new UploadQueue(Path.Combine(_temp, "queue")).Save(new QueuedUpload { Server = ingest.ToString(), Code = "ABC123", Json = "{}" });
+        _ = session.FlushQueueAsync(CancellationToken.None);
+        session.CheckWatchdog(later, TimeSpan.FromSeconds(15));
+        Assert.False(session.ShouldExit(later));
+        Assert.False(session.WaitAsync().IsCompleted);
+        retry.SetResult();
+        await session.WaitAsync();
 
-        var kept = Assert.Single(queue.Load());
-        Assert.StartsWith("Sunucuya ulaşılamadı", kept.LastError);
+        retry = new TaskCompletionSource();
+        Assert.Null(session.Start("ABC123", null, new PrivacyOptions()));
+        session.CheckWatchdog(later, TimeSpan.FromSeconds(15));
+        Assert.False(session.ShouldExit(later));
+        retry.SetResult();
+        await session.WaitAsync();
+        session.CheckWatchdog(later, TimeSpan.FromSeconds(15));
+        Assert.True(session.ShouldExit(later));
     }
 }

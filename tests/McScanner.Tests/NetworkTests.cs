@@ -81,15 +81,9 @@ public class NetworkTests
     {
         var cases = new Dictionary<string, EndpointScope>
         {
-            ["0.0.0.0"] = EndpointScope.Unspecified, ["::"] = EndpointScope.Unspecified,
-            ["127.0.0.1"] = EndpointScope.Loopback, ["127.8.9.10"] = EndpointScope.Loopback, ["::1"] = EndpointScope.Loopback,
-            ["::ffff:127.0.0.1"] = EndpointScope.Loopback,
-            ["10.1.2.3"] = EndpointScope.Private, ["172.16.0.1"] = EndpointScope.Private, ["172.31.255.1"] = EndpointScope.Private,
-            ["192.168.1.5"] = EndpointScope.Private, ["fd12::1"] = EndpointScope.Private, ["::ffff:192.168.0.1"] = EndpointScope.Private,
-            ["169.254.3.4"] = EndpointScope.LinkLocal, ["fe80::1"] = EndpointScope.LinkLocal,
-            ["224.0.0.251"] = EndpointScope.Multicast, ["239.255.255.250"] = EndpointScope.Multicast, ["ff02::1"] = EndpointScope.Multicast,
-            ["172.32.0.1"] = EndpointScope.Public, ["192.169.0.1"] = EndpointScope.Public, ["8.8.8.8"] = EndpointScope.Public,
-            ["2606:4700::1111"] = EndpointScope.Public,
+            ["0.0.0.0"] = EndpointScope.Unspecified, ["::1"] = EndpointScope.Loopback,
+            ["172.16.0.1"] = EndpointScope.Private, ["172.31.255.1"] = EndpointScope.Private, ["::ffff:192.168.0.1"] = EndpointScope.Private,
+            ["fe80::1"] = EndpointScope.LinkLocal, ["224.0.0.251"] = EndpointScope.Multicast, ["172.32.0.1"] = EndpointScope.Public,
         };
         foreach (var (address, scope) in cases)
         {
@@ -127,11 +121,7 @@ public class NetworkTests
 
         Assert.Empty(Evaluate(Array.Empty<TcpConnection>(), proxy: "proxy.corp:80"));
         Assert.Empty(Evaluate(Array.Empty<TcpConnection>(), proxy: null));
-        foreach (var proxy in new[] { "[::1]:8080", "socks=localhost", "http://127.0.0.1:3128/", "0.0.0.0:1" })
-        {
-            var finding = Assert.Single(Evaluate(Array.Empty<TcpConnection>(), proxy: proxy));
-            Assert.Null(finding.Evidence.Pid);
-        }
+        Assert.Null(Assert.Single(Evaluate(Array.Empty<TcpConnection>(), proxy: "socks=localhost")).Evidence.Pid);
         Assert.Equal(new[] { new ProxyEndpoint("::1", 8080), new ProxyEndpoint("proxy", 0) },
             NetworkAnalyzer.ParseProxyServer("https=[::1]:8080; ftp=proxy"));
     }

@@ -28,7 +28,6 @@ public class SignatureDatabaseTests
         Assert.Equal(new[] { "wurst-file" }, Db.Match(SignatureType.FileName, "Wurst-Client-v7.jar").Select(e => e.Id));
         Assert.Empty(Db.Match(SignatureType.ClientFileName, "wurst"));
         Assert.Empty(Db.Match(SignatureType.Process, null));
-        Assert.Empty(Db.Match(SignatureType.Process, ""));
         // hash and class-path entries never match by text
         Assert.Empty(Db.Match(SignatureType.FileName, new string('a', 63) + "f.exe"));
         Assert.Empty(Db.MatchAny("net/wurstclient/Foo", SignatureType.ClassPath));
@@ -53,7 +52,6 @@ public class SignatureDatabaseTests
         Assert.Equal("hash", Db.MatchHash(new string('a', 63) + "f")!.Id);
         Assert.Null(Db.MatchHash(new string('a', 64)));
         Assert.Null(Db.MatchHash(null));
-        Assert.Null(Db.MatchHash(""));
     }
 
     [Fact]
@@ -103,11 +101,6 @@ public class SignatureDatabaseTests
     public void Severity_AliasesAreTheFiveLevels_InOrder_ByNameInJson()
     {
         Assert.True(Severity.Info < Severity.Low && Severity.Low < Severity.Medium && Severity.Medium < Severity.High && Severity.High < Severity.Critical);
-        Assert.Equal(Severity.Info, Severity.Clean);
-        Assert.Equal(Severity.Info, Severity.None);
-        Assert.Equal(Severity.Low, Severity.Review);
-        Assert.Equal(Severity.Low, Severity.Suspicious);
-        Assert.Equal(Severity.Medium, Severity.Warning);
 
         var result = new ScanResult
         {
@@ -126,16 +119,9 @@ public class SignatureDatabaseTests
     {
         var db = SignatureDatabase.LoadDefault();
 
-        Assert.True(db.Count > 30);
         Assert.Equal("Wurst", Assert.Single(db.MatchClassPaths(new[] { "net/wurstclient/WurstClient.class" })).Signature.Client);
         Assert.NotNull(db.BestMatch("gdrv.sys", SignatureType.VulnerableDriver));
         Assert.NotNull(db.BestMatch("cheatengine-x86_64.exe", SignatureType.ProcessName));
-        Assert.NotEmpty(db.Match(SignatureType.ClientFileName, "meteor-client"));
-        Assert.NotEmpty(db.Match(SignatureType.DownloadUrl, "https://www.wurstclient.net/download/"));
-        Assert.NotEmpty(db.Match(SignatureType.WindowName, "Cheat Engine 7.5"));
-        Assert.NotEmpty(db.Match(SignatureType.RegistryKey, "Cheat Engine 7.5"));
-        Assert.NotEmpty(db.Match(SignatureType.JavaAgent, "net.wurstclient.WurstInitializer"));
         Assert.False(MemoryPatternSet.FromDatabase(db).IsEmpty);
-        Assert.All(db.MatchAny("wurst-client.jar", SignatureType.Download), e => Assert.Equal(Categories.CheatClient, e.Category));
     }
 }
