@@ -164,19 +164,20 @@ public class DeletedFilesTests
         fileName[64] = (byte)(name.Length / 2);
         fileName[65] = 1;                                   // Win32 namespace
         name.CopyTo(fileName, 66);
-        var record = MftRecord(Attribute(0x30, fileName), Attribute(0x80, RecycleInfo(@"C:\Users\p\Desktop\old.jar", deleted)));
+        var path = @"C:\Users\p\Desktop\" + new string('a', 150) + @"\old.jar";   // crosses the 512-byte stride at 510
+        var record = MftRecord(Attribute(0x30, fileName), Attribute(0x80, RecycleInfo(path, deleted)));
 
-        var item = DeletedFilesModule.PurgedFromMftRecord(record, 512);
+        var item = DeletedFilesModule.PurgedFromMftRecord(record);
 
         Assert.NotNull(item);
         Assert.Equal("$IAB12CD.jar", item.BinName);
-        Assert.Equal(@"C:\Users\p\Desktop\old.jar", item.OriginalPath);
+        Assert.Equal(path, item.OriginalPath);
         Assert.Equal(deleted.ToFileTime(), item.DeletedToBinAt!.Value.ToFileTime());
         Assert.Null(item.PurgedAt);
 
         record = MftRecord(Attribute(0x30, fileName), Attribute(0x80, RecycleInfo(@"C:\x.jar", deleted)));
         record[22] = 1;                                     // still in use: not purged
-        Assert.Null(DeletedFilesModule.PurgedFromMftRecord(record, 512));
+        Assert.Null(DeletedFilesModule.PurgedFromMftRecord(record));
     }
 
     /// <summary>A resident attribute: 24-byte header, then the value, padded to 8 bytes.</summary>
@@ -191,18 +192,16 @@ public class DeletedFilesTests
         return attribute;
     }
 
-    /// <summary>A 1024-byte FILE record, not in use, whose sector ends carry the update sequence number.</summary>
+    /// <summary>A 4096-byte FILE record (4K-sector volume), not in use, whose 512-byte stride ends carry the update sequence number.</summary>
     private static byte[] MftRecord(params byte[][] attributes)
     {
-        var record = new byte[1024];
+        var record = new byte[4096];
         "FILE"u8.CopyTo(record);
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(4), 48);    // update sequence array offset
-        BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(6), 3);     // USN + two sectors
-        BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(20), 56);   // first attribute
+        BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(6), 9);     // USN + eight 512-byte strides
+        BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(20), 72);   // first attribute
         BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(48), 7);
-        BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(510), 7);
-        BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(1022), 7);
-        var at = 56;
+        var at = 72;
         foreach (var attribute in attributes)
         {
             attribute.CopyTo(record, at);
@@ -210,6 +209,11 @@ public class DeletedFilesTests
         }
         BinaryPrimitives.WriteUInt32LittleEndian(record.AsSpan(at), 0xFFFFFFFF);
         BinaryPrimitives.WriteInt32LittleEndian(record.AsSpan(24), at + 8);
+        for (var i = 1; i <= 8; i++)
+        {
+            record.AsSpan(i * 512 - 2, 2).CopyTo(record.AsSpan(48 + i * 2));
+            BinaryPrimitives.WriteInt16LittleEndian(record.AsSpan(i * 512 - 2), 7);
+        }
         return record;
     }
 }

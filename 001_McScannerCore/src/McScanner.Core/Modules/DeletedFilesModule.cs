@@ -351,10 +351,10 @@ public sealed class DeletedFilesModule : ScanModuleBase
     /// Kullanımda olmayan bir $MFT kaydı hâlâ bir $I meta dosyası taşıyorsa, kutudan boşaltılmış öğe.
     /// Yerleşik olmayan veri, <paramref name="readRun"/> ile ilk run'ından okunur.
     /// </summary>
-    internal static PurgedRecycleItem? PurgedFromMftRecord(Span<byte> record, int sectorSize, Func<DataRun, byte[]>? readRun = null)
+    internal static PurgedRecycleItem? PurgedFromMftRecord(Span<byte> record, Func<DataRun, byte[]>? readRun = null)
     {
         if (!NtfsParsers.HasFileSignature(record) || record.Length < 48 || (record[22] & 0x01) != 0 ||
-            !NtfsParsers.ApplyFixups(record, sectorSize, strict: false) ||
+            !NtfsParsers.ApplyFixups(record, 512, strict: false) ||
             NtfsParsers.ParseMftRecord(record, includeResidentData: true) is not { } mft ||
             !RecycleBinForensics.IsMetadataName(mft.Name))
         {
@@ -472,7 +472,7 @@ public sealed class DeletedFilesModule : ScanModuleBase
 
         var self = new byte[Math.Max(recordSize, sector)];
         RandomAccess.Read(volume, self, mftStart * cluster);
-        if (!NtfsParsers.ApplyFixups(self.AsSpan(0, recordSize), sector) ||
+        if (!NtfsParsers.ApplyFixups(self.AsSpan(0, recordSize)) ||
             NtfsParsers.ParseMftRecord(self.AsSpan(0, recordSize)) is not { DataRuns: { } runs })
         {
             throw new InvalidDataException("$MFT'nin kendi kaydı okunamadı.");
@@ -498,7 +498,7 @@ public sealed class DeletedFilesModule : ScanModuleBase
                 var read = RandomAccess.Read(volume, chunk.AsSpan(0, (int)Math.Min(chunk.Length, length - done)), run.StartCluster * cluster + done);
                 for (var at = 0; at + recordSize <= read; at += recordSize)
                 {
-                    if (PurgedFromMftRecord(chunk.AsSpan(at, recordSize), sector, ReadRun) is { } item)
+                    if (PurgedFromMftRecord(chunk.AsSpan(at, recordSize), ReadRun) is { } item)
                     {
                         items.Add(item);
                     }
