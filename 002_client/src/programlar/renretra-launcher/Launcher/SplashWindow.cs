@@ -56,6 +56,7 @@ public sealed class SplashWindow
 			ready.Set();
 		}
 		RunLoop();
+		GC.KeepAlive(_proc);
 	}
 
 	/// <summary>Shows <paramref name="text"/> under the title.</summary>
