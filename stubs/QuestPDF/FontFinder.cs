@@ -11,7 +11,7 @@ internal sealed class FontFinder : IFontResolver
     private static readonly FontFinder Instance = Register();
 
     /// <summary>"family|R" and "family|B" → file of the regular and the bold face.</summary>
-    private readonly Dictionary<string, string> faces = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _faces = new(StringComparer.OrdinalIgnoreCase);
 
     private FontFinder()
     {
@@ -29,7 +29,7 @@ internal sealed class FontFinder : IFontResolver
                 };
                 if (kind is not null)
                 {
-                    faces.TryAdd(names!.Value.Family + "|" + kind, file);
+                    _faces.TryAdd(names!.Value.Family + "|" + kind, file);
                 }
             }
         }
@@ -64,7 +64,7 @@ internal sealed class FontFinder : IFontResolver
     {
         foreach (string family in families)
         {
-            if (Instance.faces.ContainsKey(family + "|R"))
+            if (Instance._faces.ContainsKey(family + "|R"))
             {
                 return family;
             }
@@ -72,21 +72,21 @@ internal sealed class FontFinder : IFontResolver
         bool mono = families.Any(f => f.Contains("mono", StringComparison.OrdinalIgnoreCase)
             || f.Contains("courier", StringComparison.OrdinalIgnoreCase) || f.Contains("consol", StringComparison.OrdinalIgnoreCase));
         string fallback = mono ? "DejaVu Sans Mono" : "DejaVu Sans";
-        if (Instance.faces.ContainsKey(fallback + "|R"))
+        if (Instance._faces.ContainsKey(fallback + "|R"))
         {
             return fallback;
         }
-        return Instance.faces.Keys.Where(k => k.EndsWith("|R")).Select(k => k[..^2]).FirstOrDefault()
-            ?? throw new InvalidOperationException("No TrueType font found on this machine (on Debian: apt-get install fonts-dejavu-core).");
+        return Instance._faces.Keys.Where(k => k.EndsWith("|R")).Select(k => k[..^2]).FirstOrDefault()
+            ?? throw new InvalidOperationException("Bu makinede TrueType yazı tipi bulunamadı (Debian'da: apt-get install fonts-dejavu-core).");
     }
 
     public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
     {
-        if (bold && faces.TryGetValue(familyName + "|B", out string? boldFile))
+        if (bold && _faces.TryGetValue(familyName + "|B", out string? boldFile))
         {
             return new FontResolverInfo(boldFile);
         }
-        return faces.TryGetValue(familyName + "|R", out string? file) ? new FontResolverInfo(file, bold, false) : null;
+        return _faces.TryGetValue(familyName + "|R", out string? file) ? new FontResolverInfo(file, bold, false) : null;
     }
 
     public byte[]? GetFont(string faceName) => File.ReadAllBytes(faceName);

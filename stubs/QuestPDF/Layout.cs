@@ -297,13 +297,13 @@ internal sealed class Span(Func<Ctx, string> text)
 internal sealed class TextBlock : Element
 {
     private static readonly Regex Tokens = new(@"\n| +|[^ \n]+", RegexOptions.Compiled);
-    private readonly List<Span> spans = new();
+    private readonly List<Span> _spans = new();
     public TextStyle? Default;
 
     public TextSpanDescriptor Add(Func<Ctx, string> text)
     {
         var span = new Span(text);
-        spans.Add(span);
+        _spans.Add(span);
         return new TextSpanDescriptor(span);
     }
 
@@ -359,7 +359,7 @@ internal sealed class TextBlock : Element
     {
         var lines = new List<Line> { new() };
         var blockStyle = c.Style.Over(Default);
-        foreach (var span in spans)
+        foreach (var span in _spans)
         {
             var style = blockStyle.Over(span.Style);
             var font = c.Font(style);

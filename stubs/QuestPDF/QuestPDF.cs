@@ -28,11 +28,11 @@ namespace QuestPDF.Infrastructure
     /// <summary>An RGB colour.</summary>
     public readonly struct Color
     {
-        private readonly uint rgb;
+        private readonly uint _rgb;
 
-        internal Color(uint rgb) => this.rgb = rgb;
+        internal Color(uint rgb) => _rgb = rgb;
 
-        internal XColor ToX() => XColor.FromArgb(255, (int)(rgb >> 16) & 255, (int)(rgb >> 8) & 255, (int)rgb & 255);
+        internal XColor ToX() => XColor.FromArgb(255, (int)(_rgb >> 16) & 255, (int)(_rgb >> 8) & 255, (int)_rgb & 255);
     }
 
     public sealed record PageSize(float Width, float Height);
@@ -152,8 +152,8 @@ namespace QuestPDF.Fluent
 {
     public sealed class Document : IDocumentContainer
     {
-        private readonly List<PageDescriptor> pages = new();
-        private DocumentMetadata? metadata;
+        private readonly List<PageDescriptor> _pages = new();
+        private DocumentMetadata? _metadata;
 
         public static Document Create(Action<IDocumentContainer> handler)
         {
@@ -166,16 +166,16 @@ namespace QuestPDF.Fluent
         {
             var page = new PageDescriptor();
             handler(page);
-            pages.Add(page);
+            _pages.Add(page);
         }
 
         public Document WithMetadata(DocumentMetadata metadata)
         {
-            this.metadata = metadata;
+            _metadata = metadata;
             return this;
         }
 
-        public byte[] GeneratePdf() => Renderer.Render(pages, metadata);
+        public byte[] GeneratePdf() => Renderer.Render(_pages, _metadata);
     }
 
     public sealed class PageDescriptor
@@ -224,24 +224,24 @@ namespace QuestPDF.Fluent
 
     public sealed class TextSpanDescriptor
     {
-        private readonly Span span;
+        private readonly Span _span;
 
-        internal TextSpanDescriptor(Span span) => this.span = span;
+        internal TextSpanDescriptor(Span span) => _span = span;
 
-        public TextSpanDescriptor FontSize(float size) => Set(span.Style.FontSize(size));
+        public TextSpanDescriptor FontSize(float size) => Set(_span.Style.FontSize(size));
 
-        public TextSpanDescriptor FontColor(Color color) => Set(span.Style.FontColor(color));
+        public TextSpanDescriptor FontColor(Color color) => Set(_span.Style.FontColor(color));
 
-        public TextSpanDescriptor FontFamily(params string[] families) => Set(span.Style.FontFamily(families));
+        public TextSpanDescriptor FontFamily(params string[] families) => Set(_span.Style.FontFamily(families));
 
-        public TextSpanDescriptor Bold() => Set(span.Style.With(s => s.Bold = true));
+        public TextSpanDescriptor Bold() => Set(_span.Style.With(s => s.Bold = true));
 
         /// <summary>PDFsharp knows regular and bold only, so semi-bold is drawn bold.</summary>
         public TextSpanDescriptor SemiBold() => Bold();
 
         private TextSpanDescriptor Set(TextStyle style)
         {
-            span.Style = style;
+            _span.Style = style;
             return this;
         }
     }
@@ -291,25 +291,25 @@ namespace QuestPDF.Fluent
 
     public sealed class TableColumnsDefinitionDescriptor
     {
-        private readonly TableElement table;
+        private readonly TableElement _table;
 
-        internal TableColumnsDefinitionDescriptor(TableElement table) => this.table = table;
+        internal TableColumnsDefinitionDescriptor(TableElement table) => _table = table;
 
-        public void ConstantColumn(float width) => table.Columns.Add((true, width));
+        public void ConstantColumn(float width) => _table.Columns.Add((true, width));
 
-        public void RelativeColumn(float size = 1) => table.Columns.Add((false, size));
+        public void RelativeColumn(float size = 1) => _table.Columns.Add((false, size));
     }
 
     public sealed class TableCellDescriptor
     {
-        private readonly List<Slot> cells;
+        private readonly List<Slot> _cells;
 
-        internal TableCellDescriptor(List<Slot> cells) => this.cells = cells;
+        internal TableCellDescriptor(List<Slot> cells) => _cells = cells;
 
         public ITableCellContainer Cell()
         {
             var cell = new Slot();
-            cells.Add(cell);
+            _cells.Add(cell);
             return cell;
         }
     }
