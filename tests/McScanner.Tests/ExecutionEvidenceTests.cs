@@ -90,4 +90,21 @@ public class ExecutionEvidenceTests
         Assert.Equal("Amcache, UserAssist", finding.Evidence.Extra["kaynak"]);
         Assert.Equal("3", finding.Evidence.Extra["calisma_sayisi"]);
     }
+
+    [Fact]
+    public async Task MoreProgramsThanFindings_TheNewestAreFindings_AndTheSummaryListsTheRest()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "mc-m8-" + Guid.NewGuid().ToString("N"));
+        var now = DateTimeOffset.Now;
+        var traces = Enumerable.Range(0, 52)   // listed oldest first
+            .Select(i => new ExecutionTrace("UserAssist", $"p{i}.exe", Path.Combine(folder, $"p{i}.exe"), now.AddMinutes(i - 60)))
+            .ToArray();
+        var module = new ExecutionEvidenceModule(new ScanContext(SignatureDatabase.LoadDefault()));
+
+        await module.EvaluateAsync(traces, CancellationToken.None);
+
+        Assert.Equal(50, module.Snapshot().Count(f => !f.IsDiagnostic));
+        var rest = Assert.Single(module.Snapshot(), f => f.IsDiagnostic).Evidence.Raw!.Split(Environment.NewLine);
+        Assert.Equal(new[] { "p1.exe", "p0.exe" }, rest.Select(Path.GetFileName));
+    }
 }

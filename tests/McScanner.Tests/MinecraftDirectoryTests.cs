@@ -48,6 +48,11 @@ public sealed class MinecraftDirectoryTests : IDisposable
         await File.WriteAllBytesAsync(Path.Combine(mods, "coolmod.jar"),
             Zip(("fabric.mod.json", Text("""{ "id": "coolmod" }""")), ("org/evil/module/Aura.class", ClassFile(1))));
         await File.WriteAllBytesAsync(Path.Combine(mods, "clean.jar"), Zip(("net/fine/Mod.class", ClassFile(1))));
+        // wi-zoom counts as a known mod only beside its own package: the jar that just declares it is judged as unknown
+        await File.WriteAllBytesAsync(Path.Combine(mods, "wi-zoom-forged.jar"),
+            Zip(("fabric.mod.json", Text("""{ "id": "wi-zoom" }""")), ("net/other/Z.class", ClassFile(1)), ("inject.dll", Text("MZ"))));
+        await File.WriteAllBytesAsync(Path.Combine(mods, "wi-zoom.jar"),
+            Zip(("fabric.mod.json", Text("""{ "id": "wi-zoom" }""")), ("net/wurstclient/zoom/WiZoom.class", ClassFile(1)), ("inject.dll", Text("MZ"))));
         var context = new ScanContext(Db, new ScanOptions { MinecraftDirectory = _root }) { ProcessProvider = () => Array.Empty<ProcessInfo>() };
 
         var findings = await new MinecraftDirectoryModule(context).RunAsync(CancellationToken.None);
@@ -58,7 +63,8 @@ public sealed class MinecraftDirectoryTests : IDisposable
         Assert.Equal("Jar içinde Evil sınıfları: coolmod.jar", hit.Title);
         Assert.Equal("org/evil/module/Aura.class", hit.Evidence.Raw);
         Assert.Equal("coolmod", hit.Evidence.Extra["mod_id"]);
-        Assert.Contains(findings, f => f.Title == "Jar taraması özeti" && f.Description.Contains("2 jar incelendi"));
+        Assert.Equal("Mod jar'ı içinde yerel ikili dosya: wi-zoom-forged.jar", Assert.Single(findings, f => f.Title.StartsWith("Mod jar'ı")).Title);
+        Assert.Contains(findings, f => f.Title == "Jar taraması özeti" && f.Description.Contains("4 jar incelendi"));
     }
 
     [Fact]
@@ -73,6 +79,7 @@ public sealed class MinecraftDirectoryTests : IDisposable
             ("META-INF/mods.toml", Text("[[mods]]\nmodId=\"forgeid\"\n")),
             ("mcmod.info", Text("""[{ "modid": "oldid", }]""")),
             ("org/evil/LongClassName.class", Text("not a class")),
+            ("org/evil/Cut.class", ClassFile(1)[..8].Concat(new byte[] { 0, 3 }).ToArray()),   // ends where its constant pool starts
             ("dev/jnic/lib/x64.dll", Text("MZ")),
             ("META-INF/jars/inner.jar", inner),
             ("META-INF/jars/broken.jar", Text("not a zip")),
@@ -84,12 +91,12 @@ public sealed class MinecraftDirectoryTests : IDisposable
         Assert.Equal(new[] { "forgeid", "oldid" }, report.ModIds.Order());
         Assert.Equal("org.evil.Agent", report.AgentClass);
         Assert.Equal("org.evil.Main", report.MainClass);
-        Assert.Equal(7, report.ClassCount);
-        Assert.Equal(6 / 7.0, report.ObfuscationRatio, 6);
+        Assert.Equal(8, report.ClassCount);
+        Assert.Equal(6 / 8.0, report.ObfuscationRatio, 6);
         Assert.Equal("a (6)", report.TopPackages.First());
         Assert.Equal(new[] { "dev/jnic/lib/x64.dll" }, report.NativeEntries);
         Assert.True(report.JnicMarker);
-        Assert.Equal(new NativeMethodCensus(6, 18, 12, 12 / 18.0), report.NativeCensus);   // the malformed class is left out
+        Assert.Equal(new NativeMethodCensus(6, 18, 12, 12 / 18.0), report.NativeCensus);   // the malformed classes are left out
         Assert.True(GameIntegrityAnalyzer.LooksNativeObfuscated(report.NativeCensus!, true, report.JnicMarker));
         Assert.Equal(new[] { ("deep.cp", "META-INF/jars/inner.jar"), ("evil.cp", "x.jar") },
             report.AllHits().Select(h => (h.Hit.Signature.Id, h.Embedded)).Order());

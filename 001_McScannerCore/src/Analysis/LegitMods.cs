@@ -256,22 +256,30 @@ public static class LegitMods
     /// <summary>
     /// Strongest legitimacy across every id declared in a jar and its filename. The
     /// filename participates so a renamed clean jar (e.g. <c>forge.jar</c>) still
-    /// reads clean even when its manifest is missing.
+    /// reads clean even when its manifest is missing. An id of <see cref="AmbiguousLegit"/>
+    /// counts only when <paramref name="hasPackage"/> finds one of its paired packages; one
+    /// without them is ignored and the filename no longer vouches for the jar.
     /// </summary>
-    public static ModLegitimacy Classify(IEnumerable<string>? modIds, string? fileName)
+    public static ModLegitimacy Classify(IEnumerable<string>? modIds, string? fileName, Func<string, bool>? hasPackage = null)
     {
         var best = ModLegitimacy.Unknown;
+        var unpaired = false;
         if (modIds is not null)
         {
             foreach (var id in modIds)
             {
+                if (AmbiguousLegit.Any(a => a.ModId == NormalizeId(id)) && !IsAmbiguousLegit(id, hasPackage ?? (_ => false)))
+                {
+                    unpaired = true;
+                    continue;
+                }
                 var status = ClassifyId(id);
                 if (status == ModLegitimacy.LegitNotable) return ModLegitimacy.LegitNotable; // strongest — short-circuit
                 if (status == ModLegitimacy.Legit) best = ModLegitimacy.Legit;
             }
         }
 
-        if (best == ModLegitimacy.Unknown && IsKnownFileName(fileName)) best = ModLegitimacy.Legit;
+        if (best == ModLegitimacy.Unknown && !unpaired && IsKnownFileName(fileName)) best = ModLegitimacy.Legit;
         return best;
     }
 
@@ -449,7 +457,8 @@ public static class LegitMods
     public static bool IsKnownAgentClass(string agentClass) => StartsWithAny(agentClass, KnownAgentClassPrefixes);
 
     /// <summary>True when the native library's filename shape matches a known third-party
-    /// runtime (LWJGL, OpenAL, JInput, GLFW, jemalloc, etc.). Case-insensitive.</summary>
+    /// runtime (LWJGL, OpenAL, JInput, GLFW, jemalloc, etc.). Case-insensitive. A fragment of three
+    /// letters or fewer counts only where a name part starts (after a non-letter or "lib").</summary>
     public static bool IsKnownNativeName(string entryName)
     {
         if (string.IsNullOrEmpty(entryName)) return false;
@@ -457,7 +466,8 @@ public static class LegitMods
         var filename = (slash >= 0 ? entryName[(slash + 1)..] : entryName).ToLowerInvariant();
         foreach (var fragment in KnownNativeFragments)
         {
-            if (filename.Contains(fragment, StringComparison.Ordinal)) return true;
+            for (int at = filename.IndexOf(fragment, StringComparison.Ordinal); at >= 0; at = filename.IndexOf(fragment, at + 1, StringComparison.Ordinal))
+                if (fragment.Length > 3 || at == 0 || !char.IsLetter(filename[at - 1]) || filename[..at].EndsWith("lib", StringComparison.Ordinal)) return true;
         }
         return false;
     }

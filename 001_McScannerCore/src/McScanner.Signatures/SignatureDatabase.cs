@@ -57,9 +57,10 @@ public sealed class SignatureDatabase
     /// <summary>
     /// Sınıf yolu imzalarını satırlarda arar (jar girdileri ya da log satırları). Önek bir yol
     /// bölümünün başında durmalıdır; <see cref="LegitMods.IsBenignClassPath"/> satırları sayılmaz.
-    /// İmza başına tek isabet: kaç satırda geçtiği ve ilk satır.
+    /// İmza başına tek isabet: kaç satırda geçtiği ve ilk satır. <paramref name="alternate"/> bir satırın
+    /// ikinci biçimini verir; iki biçimde de eşleşen satır bir kez sayılır.
     /// </summary>
-    public IEnumerable<ClassPathHit> MatchClassPaths(IEnumerable<string> lines)
+    public IEnumerable<ClassPathHit> MatchClassPaths(IEnumerable<string> lines, Func<string, string>? alternate = null)
     {
         var patterns = _entries.Where(e => e.Type == SignatureType.ClassPath).ToArray();
         if (patterns.Length == 0) return Array.Empty<ClassPathHit>();
@@ -68,11 +69,14 @@ public sealed class SignatureDatabase
         foreach (var line in lines)
         {
             if (string.IsNullOrEmpty(line)) continue;
+            var other = alternate?.Invoke(line);
             for (int i = 0; i < patterns.Length; i++)
             {
-                if (!ContainsPrefix(line, patterns[i].Match)) continue;
+                var matched = ContainsPrefix(line, patterns[i].Match) ? line
+                    : other is not null && ContainsPrefix(other, patterns[i].Match) ? other : null;
+                if (matched is null) continue;
                 counts[i]++;
-                samples[i] ??= line;
+                samples[i] ??= matched;
             }
         }
         return patterns.Select((p, i) => (p, i)).Where(x => counts[x.i] > 0)

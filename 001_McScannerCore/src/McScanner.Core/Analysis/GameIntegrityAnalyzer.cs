@@ -190,7 +190,7 @@ public static class GameIntegrityAnalyzer
             }
             return (rows, accessChecked);
         }
-        catch (ArgumentOutOfRangeException)
+        catch (Exception ex) when (ex is ArgumentOutOfRangeException or IndexOutOfRangeException)
         {
             return null;
         }

@@ -73,6 +73,7 @@ public static class JarInspector
 
         report.ClassCount = classes;
         report.ObfuscationRatio = classes == 0 ? 0 : (double)shortNames / classes;
+        report.Packages = packages.Keys;
         report.TopPackages = packages.OrderByDescending(p => p.Value).Take(5).Select(p => $"{p.Key} ({p.Value})").ToList();
         report.NativeCensus = censusClasses == 0 ? null : new NativeMethodCensus(censusClasses, methods, natives, methods == 0 ? 0 : (double)natives / methods);
         report.Hits.AddRange(signatures.MatchClassPaths(zip.Entries.Select(e => e.FullName)).Select(h => (h, report.Name)));
@@ -149,6 +150,8 @@ public sealed class JarReport
     public int ClassCount { get; set; }
     /// <summary>Share of classes with a one- or two-letter name.</summary>
     public double ObfuscationRatio { get; set; }
+    /// <summary>The slash-separated packages that hold the jar's classes.</summary>
+    public IReadOnlyCollection<string> Packages { get; set; } = Array.Empty<string>();
     /// <summary>The packages holding the most classes, as "a/b (n)".</summary>
     public IReadOnlyList<string> TopPackages { get; set; } = Array.Empty<string>();
     public List<string> NativeEntries { get; } = new();

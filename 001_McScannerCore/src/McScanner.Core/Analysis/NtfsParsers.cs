@@ -122,7 +122,7 @@ public static class NtfsParsers
         {
             int sectorEnd = i * sectorSize - 2;
             if (sectorEnd + 2 > record.Length)
-                break;
+                return false;
 
             ushort found = U16(record, sectorEnd);
             ushort original = U16(record, usaOffset + i * 2);

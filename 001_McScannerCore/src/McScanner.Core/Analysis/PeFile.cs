@@ -86,7 +86,7 @@ public sealed class PeFile
                     if (exportSize > 0 && funcRva >= exportRva && funcRva < exportRva + exportSize) continue;
 
                     int? nameOff = pf.RvaToOffset(nameRva);
-                    if (nameOff is { } o2)
+                    if (nameOff is { } o2 && o2 < data.Length)
                     {
                         int end = Array.IndexOf(data, (byte)0, o2, Math.Min(256, data.Length - o2));
                         if (end > o2)

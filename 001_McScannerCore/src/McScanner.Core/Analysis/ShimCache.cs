@@ -18,7 +18,7 @@ public sealed record ShimCacheEntry(string Path, DateTimeOffset? LastModified, i
     /// The package name held in the fifth field of a tab-delimited package entry.
     /// </summary>
     public string? PackageName =>
-        IsPackage ? Path.Split('\t', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) is { Length: >= 5 } fields
+        IsPackage ? Path.Split('\t', StringSplitOptions.TrimEntries) is { Length: >= 5 } fields
             ? fields[4]
             : null : null;
 }

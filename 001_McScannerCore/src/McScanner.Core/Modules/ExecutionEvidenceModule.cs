@@ -158,7 +158,7 @@ public sealed class ExecutionEvidenceModule : ScanModuleBase
                 $", Java'nın yüklediği {javaHits} dış dosya.",
             Evidence = new Evidence
             {
-                Raw = string.Join(Environment.NewLine, flagged.Skip(MaxProgramFindings).Take(80)
+                Raw = string.Join(Environment.NewLine, flagged.OrderByDescending(f => f.Program.LastRun).Skip(MaxProgramFindings).Take(80)
                     .Select(f => $"{f.Program.LastRun:yyyy-MM-dd HH:mm}  [{f.Sources}]  {f.Program.Path}")),
             },
         });

@@ -86,7 +86,7 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
 
         var seen = new HashSet<string>(targets.Select(t => t.Path), StringComparer.OrdinalIgnoreCase);
         var strayCount = 0;
-        foreach (var directory in extraDirectories.Where(d => !string.IsNullOrWhiteSpace(d)).Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (var directory in extraDirectories.Where(d => !string.IsNullOrWhiteSpace(d)).Distinct(StringComparer.OrdinalIgnoreCase).TakeWhile(_ => strayCount <= MaxStrayJars))
         {
             foreach (var file in SafeEnumerateFiles(directory, "*.jar", maxDepth: 3, maxFiles: MaxStrayJars))
             {
@@ -134,7 +134,7 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
             Severity = Severity.Info,
             Title = "Jar taraması özeti",
             Description =
-                $"{roots.Count} oyun dizini, {inspected} jar incelendi ({bytes / 1024 / 1024} MB), {strayCount} tanesi oyun dizini dışında.",
+                $"{roots.Count} oyun dizini, {inspected} jar incelendi ({bytes / 1024 / 1024} MB), {Math.Min(strayCount, MaxStrayJars)} tanesi oyun dizini dışında.",
             Category = "Operasyonel",
             IsDiagnostic = true,
             Evidence = new Evidence { Raw = string.Join(Environment.NewLine, roots) }
@@ -276,7 +276,8 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
             });
         }
 
-        var legit = LegitMods.Classify(report.ModIds, fileName);
+        var legit = LegitMods.Classify(report.ModIds, fileName,
+            package => report.Packages.Any(p => (p + "/").StartsWith(package + "/", StringComparison.Ordinal)));
         var inModsFolder = target.Location is "mods" or "stray";
 
         // JNIC benzeri kendi native kütüphanesini içeren tanınmayan jar'lar.
@@ -362,9 +363,8 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
         }
 
         var lines = text.Split('\n');
-        // Noktalı sınıf adları (net.minecraft...) yol biçimine çevrilerek de denetlenir.
-        var dotted = lines.Select(l => l.Replace('.', '/'));
-        foreach (var hit in Signatures.MatchClassPaths(lines.Concat(dotted)))
+        // Noktalı sınıf adları (net.minecraft...) yol biçimine çevrilerek de denetlenir; her satır bir kez sayılır.
+        foreach (var hit in Signatures.MatchClassPaths(lines, l => l.Replace('.', '/')))
         {
             // Log izleri en fazla High önemiyle raporlanır.
             var severity = hit.Signature.Severity > Severity.High ? Severity.High : hit.Signature.Severity;
