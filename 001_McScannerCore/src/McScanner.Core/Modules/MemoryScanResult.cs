@@ -1,13 +1,4 @@
-using System.Buffers.Binary;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 using McScanner.Core.Analysis;
-using McScanner.Core.Native;
-using McScanner.Signatures;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32;
 
 namespace McScanner.Core.Modules;
 
