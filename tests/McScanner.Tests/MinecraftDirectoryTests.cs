@@ -99,7 +99,7 @@ public sealed class MinecraftDirectoryTests : IDisposable
         Assert.Equal(new NativeMethodCensus(6, 18, 12, 12 / 18.0), report.NativeCensus);   // the malformed classes are left out
         Assert.True(GameIntegrityAnalyzer.LooksNativeObfuscated(report.NativeCensus!, true, report.JnicMarker));
         Assert.Equal(new[] { ("deep.cp", "META-INF/jars/inner.jar"), ("evil.cp", "x.jar") },
-            report.AllHits().Select(h => (h.Hit.Signature.Id, h.Embedded)).Order());
+            report.AllHits().Select(h => (h.Hit.Signature.Id, h.JarName)).Order());
 
         var notZip = Path.Combine(_root, "y.jar");
         await File.WriteAllTextAsync(notZip, "plain text");

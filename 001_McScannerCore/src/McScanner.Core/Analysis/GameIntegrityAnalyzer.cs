@@ -56,17 +56,17 @@ public static class GameIntegrityAnalyzer
         long address, Func<long, long?> readPointer)
     {
         if (memory.Length < 6 || disk.Length < 6) return null;
-        (HookKind mem, long target) = DecodeJump(memory, address, readPointer);
-        if (mem == HookKind.None) return null;
+        (HookKind memoryKind, long target) = DecodeJump(memory, address, readPointer);
+        if (memoryKind == HookKind.None) return null;
 
-        (HookKind dk, _) = DecodeJump(disk, address, _ => null);
-        if (dk == mem && memory[..Math.Min(memory.Length, disk.Length)]
+        (HookKind diskKind, _) = DecodeJump(disk, address, _ => null);
+        if (diskKind == memoryKind && memory[..Math.Min(memory.Length, disk.Length)]
             .SequenceEqual(disk[..Math.Min(memory.Length, disk.Length)]))
             return null;                        // identical to disk: import thunk/stub
 
         // Disk already jumps and the first five bytes match: thunk, not a hook.
-        if (dk != HookKind.None && memory[..5].SequenceEqual(disk[..5])) return null;
-        return new InlineHook(mem, target);
+        if (diskKind != HookKind.None && memory[..5].SequenceEqual(disk[..5])) return null;
+        return new InlineHook(memoryKind, target);
     }
 
     private static (HookKind, long) DecodeJump(ReadOnlySpan<byte> code, long address, Func<long, long?> readPointer)
@@ -150,15 +150,15 @@ public static class GameIntegrityAnalyzer
     /// Counts all methods and native methods (ACC_NATIVE, 0x0100) in a Java class file.
     /// Null when the data isn't a class file or is malformed.
     /// </summary>
-    public static (int total, int accessChecked)? CountMethods(ReadOnlySpan<byte> data)
+    public static (int total, int native)? CountMethods(ReadOnlySpan<byte> data)
     {
         try
         {
             if (data.Length < 10 || BinaryPrimitives.ReadUInt32BigEndian(data) != 0xCAFEBABE) return null;
             int p = 8;                              // magic + minor + major version
-            int tables = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
+            int constantPoolCount = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
             p += 2;
-            for (int i = 1; i < tables; i++)
+            for (int i = 1; i < constantPoolCount; i++)
             {
                 byte t = data[p++];
                 switch (t)
@@ -173,22 +173,22 @@ public static class GameIntegrityAnalyzer
                 }
             }
             p += 6;                                 // access flags + this_class + super_class
-            int strings = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
-            p += 2 + strings * 2;                   // interfaces
-            int constTables = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
+            int interfaceCount = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
+            p += 2 + interfaceCount * 2;            // interfaces
+            int fieldCount = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
             p += 2;
-            for (int i = 0; i < constTables; i++) p = SkipMember(data, p);
+            for (int i = 0; i < fieldCount; i++) p = SkipMember(data, p);
 
             // Methods: ACC_NATIVE ones are counted.
-            int rows = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
+            int methodCount = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
             p += 2;
-            int accessChecked = 0;
-            for (int i = 0; i < rows; i++)
+            int native = 0;
+            for (int i = 0; i < methodCount; i++)
             {
-                if ((BinaryPrimitives.ReadUInt16BigEndian(data[p..]) & 0x0100) != 0) accessChecked++;
+                if ((BinaryPrimitives.ReadUInt16BigEndian(data[p..]) & 0x0100) != 0) native++;
                 p = SkipMember(data, p);
             }
-            return (rows, accessChecked);
+            return (methodCount, native);
         }
         catch (Exception ex) when (ex is ArgumentOutOfRangeException or IndexOutOfRangeException)
         {
@@ -199,13 +199,13 @@ public static class GameIntegrityAnalyzer
     private static int SkipMember(ReadOnlySpan<byte> data, int p)
     {
         p += 6;                                     // access flags + name + descriptor
-        int nattrs = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
+        int attributeCount = BinaryPrimitives.ReadUInt16BigEndian(data[p..]);
         p += 2;
-        for (int a = 0; a < nattrs; a++)
+        for (int a = 0; a < attributeCount; a++)
         {
-            int blobIdx = BinaryPrimitives.ReadInt32BigEndian(data[(p + 2)..]);
-            if (blobIdx < 0) throw new ArgumentOutOfRangeException(nameof(data));
-            p += 6 + blobIdx;
+            int attributeLength = BinaryPrimitives.ReadInt32BigEndian(data[(p + 2)..]);
+            if (attributeLength < 0) throw new ArgumentOutOfRangeException(nameof(data));
+            p += 6 + attributeLength;
         }
         return p;
     }

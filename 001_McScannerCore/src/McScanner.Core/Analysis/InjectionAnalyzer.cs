@@ -139,8 +139,8 @@ public static class InjectionAnalyzer {
         var optionalHeaderOffset = e_lfanew + 24;
         var sizeOfImage = 0u;
         if (optionalHeaderOffset + 0x3C <= data.Length) {
-            var opt = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(optionalHeaderOffset, 2));
-            var magicOk = opt is 0x10B or 0x20B;
+            var magic = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(optionalHeaderOffset, 2));
+            var magicOk = magic is 0x10B or 0x20B;
             if (magicOk) sizeOfImage = BinaryPrimitives.ReadUInt32LittleEndian(
                 data.Slice(optionalHeaderOffset + 0x38, 4));
         }

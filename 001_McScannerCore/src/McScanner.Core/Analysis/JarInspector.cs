@@ -54,7 +54,7 @@ public static class JarInspector
                 {
                     censusClasses++;
                     methods += count.total;
-                    natives += count.accessChecked;
+                    natives += count.native;
                 }
             }
             else if (NativeExtensions.Any(e => name.EndsWith(e, StringComparison.OrdinalIgnoreCase)))
@@ -157,8 +157,8 @@ public sealed class JarReport
     public List<string> NativeEntries { get; } = new();
     public NativeMethodCensus? NativeCensus { get; set; }
     public bool JnicMarker { get; set; }
-    internal List<(ClassPathHit Hit, string Embedded)> Hits { get; } = new();
+    internal List<(ClassPathHit Hit, string JarName)> Hits { get; } = new();
 
     /// <summary>Class-path hits of the jar and of each jar nested in it, with the name of the jar each came from.</summary>
-    public IEnumerable<(ClassPathHit Hit, string Embedded)> AllHits() => Hits;
+    public IEnumerable<(ClassPathHit Hit, string JarName)> AllHits() => Hits;
 }

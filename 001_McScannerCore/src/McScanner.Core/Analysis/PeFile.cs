@@ -86,11 +86,11 @@ public sealed class PeFile
                     if (exportSize > 0 && funcRva >= exportRva && funcRva < exportRva + exportSize) continue;
 
                     int? nameOff = pf.RvaToOffset(nameRva);
-                    if (nameOff is { } o2 && o2 < data.Length)
+                    if (nameOff is { } nameStart && nameStart < data.Length)
                     {
-                        int end = Array.IndexOf(data, (byte)0, o2, Math.Min(256, data.Length - o2));
-                        if (end > o2)
-                            exports[Encoding.ASCII.GetString(data, o2, end - o2)] = funcRva;
+                        int end = Array.IndexOf(data, (byte)0, nameStart, Math.Min(256, data.Length - nameStart));
+                        if (end > nameStart)
+                            exports[Encoding.ASCII.GetString(data, nameStart, end - nameStart)] = funcRva;
                     }
                 }
             }

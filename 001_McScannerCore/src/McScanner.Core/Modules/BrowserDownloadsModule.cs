@@ -142,8 +142,8 @@ public static class BrowserHistoryReader
                     while (reader.Read())
                     {
                         var id = reader.GetInt64(0);
-                        var url = chains.TryGetValue(id, out var root) && root.Length > 0
-                            ? root
+                        var url = chains.TryGetValue(id, out var chainUrl) && chainUrl.Length > 0
+                            ? chainUrl
                             : (reader.IsDBNull(2) ? "" : reader.GetString(2));
                         result.Add(new BrowserDownload(
                             browser, profile,
@@ -269,9 +269,9 @@ public sealed class BrowserDownloadsModule : ScanModuleBase
     public void Evaluate(IReadOnlyList<BrowserDownload> downloads, CancellationToken ct)
     {
         var windowStart = DateTimeOffset.Now - Options.RecentWindow;
-        var onlyRecentExisting = new List<BrowserDownload>();
+        var recentRisky = new List<BrowserDownload>();
         var deletedRecent = new List<BrowserDownload>();
-        var allDeleted = new List<BrowserDownload>();
+        var deletedRisky = new List<BrowserDownload>();
 
         foreach (var download in downloads)
         {
@@ -326,7 +326,7 @@ public sealed class BrowserDownloadsModule : ScanModuleBase
                 });
                 if (risky && matches.Count == 0)
                 {
-                    allDeleted.Add(download);
+                    deletedRisky.Add(download);
                 }
             }
 
@@ -340,7 +340,7 @@ public sealed class BrowserDownloadsModule : ScanModuleBase
             }
             if (when >= windowStart)
             {
-                onlyRecentExisting.Add(download);
+                recentRisky.Add(download);
                 if (!exists)
                 {
                     deletedRecent.Add(download);
@@ -361,15 +361,15 @@ public sealed class BrowserDownloadsModule : ScanModuleBase
                 download.Time);
         }
 
-        var deletedAll = allDeleted.Where(d => d.Time is { } when && when < windowStart).ToList();
-        if (deletedAll.Count > 0)
+        var deletedOlder = deletedRisky.Where(d => d.Time is { } when && when < windowStart).ToList();
+        if (deletedOlder.Count > 0)
         {
             Add(Severity.Info,
-                $"Tarayıcıdan indirilip sonradan silinmiş {deletedAll.Count} çalıştırılabilir/arşiv dosyası (daha eski)",
+                $"Tarayıcıdan indirilip sonradan silinmiş {deletedOlder.Count} çalıştırılabilir/arşiv dosyası (daha eski)",
                 "Tarayıcı geçmişinde kaydı duran ama dosyası artık diskte olmayan .jar/.exe/.zip/.rar indirmeleri. Silinme zamanı bilinmez; liste 'Dosya hareketleri'nde 'Silindi' olarak da görünür.",
                 new Evidence
                 {
-                    Raw = string.Join(Environment.NewLine, deletedAll.Take(80)
+                    Raw = string.Join(Environment.NewLine, deletedOlder.Take(80)
                         .Select(d => $"{d.Time:yyyy-MM-dd HH:mm}  [{d.Browser}]"
                                      + (d.Opened ? " [açıldı]" : "")
                                      + $"  {d.TargetPath}  <-  {d.Url}")),
@@ -378,16 +378,16 @@ public sealed class BrowserDownloadsModule : ScanModuleBase
                 null);
         }
 
-        if (onlyRecentExisting.Count > 0 || downloads.Count > 0)
+        if (recentRisky.Count > 0 || downloads.Count > 0)
         {
             var missing = downloads.Count(d => d.TargetPath.Length > 0 && !File.Exists(d.TargetPath));
             Add(Severity.Info, "İndirme geçmişi özeti",
                 $"{downloads.Count} indirme kaydı okundu, {missing} tanesinin dosyası artık yok (silinmiş/taşınmış); "
-                + $"son {Options.RecentWindow.TotalHours:F0} saatte {onlyRecentExisting.Count} çalıştırılabilir/arşiv indirmesi, "
+                + $"son {Options.RecentWindow.TotalHours:F0} saatte {recentRisky.Count} çalıştırılabilir/arşiv indirmesi, "
                 + $"{deletedRecent.Count} tanesi silinmiş.",
                 new Evidence
                 {
-                    Raw = string.Join(Environment.NewLine, onlyRecentExisting.Take(60)
+                    Raw = string.Join(Environment.NewLine, recentRisky.Take(60)
                         .Select(d => $"{d.Time:yyyy-MM-dd HH:mm}  {d.TargetPath}  <-  {d.Url}")),
                 },
                 null,

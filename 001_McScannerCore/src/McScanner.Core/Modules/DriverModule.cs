@@ -176,8 +176,7 @@ public sealed class DriverModule : ScanModuleBase
             {
                 ct.ThrowIfCancellationRequested();
                 using var svc = services.OpenSubKey(name, false);
-                var typeValue = svc?.GetValue("Type");
-                if (typeValue is not int type || (type & 0x3) == 0)
+                if (svc?.GetValue("Type") is not int type || (type & 0x3) == 0)
                 {
                     continue; // sadece çekirdek (kernel/file system) servisleri
                 }
@@ -299,14 +298,13 @@ public sealed class DriverModule : ScanModuleBase
 
     private static Evidence DriverEvidence(DriverRecord driver, SignatureInfo signature)
     {
-        var e = new Evidence
+        return new Evidence
         {
             Path = driver.Path,
             SignatureStatus = File.Exists(driver.Path) ? signature.Display : "dosya yok",
             Signer = signature.Signer,
             Raw = $"{driver.Path} | servis: {driver.ServiceName ?? "-"} | yüklü: {(driver.Loaded ? "evet" : "hayır")}"
-        };
-        return e.With("servis", driver.ServiceName)
+        }.With("servis", driver.ServiceName)
             .With("yuklu", driver.Loaded ? "evet" : "hayir")
             .With("taban_adres", driver.BaseAddress != 0 ? "0x" + driver.BaseAddress.ToString("X") : null);
     }

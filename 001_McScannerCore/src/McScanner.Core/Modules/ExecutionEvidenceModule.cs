@@ -337,15 +337,15 @@ public sealed class ExecutionEvidenceModule : ScanModuleBase
 
         foreach (var guid in root.GetSubKeyNames())
         {
-            using var count = root.OpenSubKey(guid + @"\Count");
-            if (count is null)
+            using var countKey = root.OpenSubKey(guid + @"\Count");
+            if (countKey is null)
             {
                 continue;
             }
 
-            foreach (var valueName in count.GetValueNames())
+            foreach (var valueName in countKey.GetValueNames())
             {
-                if (UserAssistDecoder.Decode(valueName, count.GetValue(valueName) as byte[]) is not { } entry)
+                if (UserAssistDecoder.Decode(valueName, countKey.GetValue(valueName) as byte[]) is not { } entry)
                 {
                     continue;
                 }

@@ -29,7 +29,7 @@ namespace McScanner.Core.Modules
 
         protected override async Task ExecuteAsync(CancellationToken ct)
         {
-            // 1) Çalışan harici araçlar imzalarla eşleştirilir; yerleşik yazılımların önem derecesi
+            // Çalışan harici araçlar imzalarla eşleştirilir; yerleşik yazılımların önem derecesi
             // ResidentSeverity ile sınırlanır.
             var processes = await Context.GetProcessesAsync(ct).ConfigureAwait(false);
             foreach (var process in processes)
@@ -65,12 +65,12 @@ namespace McScanner.Core.Modules
                 }
             }
 
-            // 2) Kurulu harici araçlar.
+            // Kurulu harici araçlar.
             Try("kurulu programlar", () => ScanInstalled(ct));
-            // 2b) Bilinen klasörlerdeki betik dosyaları içerikleriyle değerlendirilir.
+            // Bilinen klasörlerdeki betik dosyaları içerikleriyle değerlendirilir.
             await ScanScriptsAsync(ct).ConfigureAwait(false);
 
-            // 3) Ekran: GetSystemMetrics(SM_CMONITORS) görünür monitor sayısını verir.
+            // Ekran: GetSystemMetrics(SM_CMONITORS) görünür monitor sayısını verir.
             int monitors = GetSystemMetrics(SM_CMONITORS);
             ToolObservation? monitorFinding = ExternalToolAnalyzer.EvaluateMonitorCount(monitors);
             if (monitorFinding is not null)
@@ -169,9 +169,9 @@ namespace McScanner.Core.Modules
                         }
 
                         ScriptAssessment assessment = ExternalToolAnalyzer.AssessScript(name, ExternalToolAnalyzer.DecodeText(buffer), vendor);
-                        if (assessment.Severity is not { } script) return;
+                        if (assessment.Severity is not { } severity) return;
                         Add(
-                            script,
+                            severity,
                             ExternalToolAnalyzer.KindLabel(assessment.Kind) + ": " + name,
                             assessment.Summary,
                             new Evidence { Path = file, Sha256 = await Context.Hasher.Sha256Async(file, ct).ConfigureAwait(false), Raw = string.Join(Environment.NewLine, assessment.Indicators) },

@@ -25,6 +25,7 @@ public sealed partial class InjectionModule : ScanModuleBase
     private const int MaxRegionsPerAllocation = 64;
     private const int MaxListed = 20;
     private const int HeaderProbeBytes = 8192;
+    private const int PageSize = 4096;
 
     private static string[]? _driverStoreDirs;
 
@@ -395,7 +396,7 @@ public sealed partial class InjectionModule : ScanModuleBase
                   $"Diskte mevcut: {(exists ? "evet" : "hayır")}"
         }.With("surec", process.Name).With("surec_yolu", process.Path);
 
-    // ===================== L0: loader / bellek çapraz doğrulama =====================
+    // ===================== loader / bellek çapraz doğrulama =====================
 
     /// <summary>
     /// Bellekte eşlenmiş ama loader (PEB) listesinde bulunmayan çalıştırılabilir imajları raporlar.
@@ -450,7 +451,7 @@ public sealed partial class InjectionModule : ScanModuleBase
         return unlinked.Count;
     }
 
-    // ===================== L1: private bellek (reflective / manual map) =====================
+    // ===================== private bellek (reflective / manual map) =====================
 
     private PrivateExecStats AnalyzePrivateMemory(ProcessInfo process, SafeProcessHandle handle,
         List<MemoryRegion> regions, CancellationToken ct)
@@ -459,7 +460,7 @@ public sealed partial class InjectionModule : ScanModuleBase
         var allocations = InjectionAnalyzer.GroupExecutablePrivateAllocations(regions);
         if (allocations.Count == 0) return stats;
 
-        var header = new byte[HeaderProbeBytes];
+        var probeBuffer = new byte[HeaderProbeBytes];
         var peHits = new List<string>();
         var erasedHits = new List<string>();
         int inspected = 0;
@@ -473,34 +474,34 @@ public sealed partial class InjectionModule : ScanModuleBase
                 break;
             }
 
-            PeHeaderInfo header2 = default;
+            PeHeaderInfo peHeader = default;
             long headerAt = 0;
 
             if (allocationRegions[0].BaseAddress == @base && MemoryFlags.IsReadable(allocationRegions[0].Protect))
             {
-                var probe = ReadProbe(handle, @base, InjectionAnalyzer.ContiguousReadableBytes(allocationRegions, 0, HeaderProbeBytes), header);
-                header2 = InjectionAnalyzer.DetectPe(probe);
+                var probe = ReadProbe(handle, @base, InjectionAnalyzer.ContiguousReadableBytes(allocationRegions, 0, HeaderProbeBytes), probeBuffer);
+                peHeader = InjectionAnalyzer.DetectPe(probe);
                 headerAt = @base;
 
                 // Başlığı silinmiş imaj: PE imzası yok ama bölge düzeni PE bölümlerine uyuyor.
-                if (!header2.IsPe && InjectionAnalyzer.LooksLikeErasedPeLayout(allocationRegions, probe))
+                if (!peHeader.IsPe && InjectionAnalyzer.LooksLikeErasedPeLayout(allocationRegions, probe))
                     erasedHits.Add($"AllocationBase=0x{@base:X} bölgeler=[{DescribeRegions(allocationRegions)}]");
             }
 
-            for (int i = 0; i < allocationRegions.Count && i < MaxRegionsPerAllocation && !header2.IsPe; i++)
+            for (int i = 0; i < allocationRegions.Count && i < MaxRegionsPerAllocation && !peHeader.IsPe; i++)
             {
                 var region = allocationRegions[i];
                 if (region.BaseAddress == @base) continue;
                 if (!MemoryFlags.IsExecutable(region.Protect) || !MemoryFlags.IsReadable(region.Protect)) continue;
-                var probe = ReadProbe(handle, region.BaseAddress, InjectionAnalyzer.ContiguousReadableBytes(allocationRegions, i, HeaderProbeBytes), header);
-                header2 = InjectionAnalyzer.DetectPe(probe);
+                var probe = ReadProbe(handle, region.BaseAddress, InjectionAnalyzer.ContiguousReadableBytes(allocationRegions, i, HeaderProbeBytes), probeBuffer);
+                peHeader = InjectionAnalyzer.DetectPe(probe);
                 headerAt = region.BaseAddress;
             }
 
-            if (!header2.IsPe) continue;
+            if (!peHeader.IsPe) continue;
             peHits.Add(
-                $"PE@0x{headerAt:X} AllocationBase=0x{@base:X} {header2.MachineName} {(header2.IsDll ? "DLL" : "EXE")} " +
-                $"bölüm={header2.Sections} SizeOfImage=0x{header2.SizeOfImage:X} " +
+                $"PE@0x{headerAt:X} AllocationBase=0x{@base:X} {peHeader.MachineName} {(peHeader.IsDll ? "DLL" : "EXE")} " +
+                $"bölüm={peHeader.Sections} SizeOfImage=0x{peHeader.SizeOfImage:X} " +
                 $"bölgeler=[{DescribeRegions(allocationRegions)}]");
         }
 
@@ -535,15 +536,15 @@ public sealed partial class InjectionModule : ScanModuleBase
     {
         if (length <= 0) return ReadOnlySpan<byte>.Empty;
         int read = ProcessMemory.Read(handle, address, buffer.AsSpan(0, length));
-        if (read < length && length > MaxAllocationsInspected)
+        if (read < length && length > PageSize)
         {
-            read = ProcessMemory.Read(handle, address, buffer.AsSpan(0, MaxAllocationsInspected));
-            if (read < MaxAllocationsInspected) read = 0;
+            read = ProcessMemory.Read(handle, address, buffer.AsSpan(0, PageSize));
+            if (read < PageSize) read = 0;
         }
         return buffer.AsSpan(0, Math.Max(0, Math.Min(read, length)));
     }
 
-    // ===================== L2: çalıştırılabilir koruma & paketleme =====================
+    // ===================== çalıştırılabilir koruma & paketleme =====================
 
     private int AnalyzeImageProtections(ProcessInfo process, List<MappedImage> images)
     {
@@ -578,7 +579,7 @@ public sealed partial class InjectionModule : ScanModuleBase
         return reported;
     }
 
-    // ===================== L4: thread başlangıç adresi =====================
+    // ===================== thread başlangıç adresi =====================
 
     private int AnalyzeThreads(ProcessInfo process, SafeProcessHandle handle,
         List<MemoryRegion> regions, List<MappedImage> images)

@@ -33,10 +33,10 @@ public sealed class JvmArgumentsModule : ScanModuleBase
         if (javas.Count == 0)
             Diagnostic("Çalışan Java süreci yok", "java/javaw çalışmıyor; komut satırı analizi atlandı, kalıcı ayarlar yine de kontrol edildi.");
 
-        foreach (ProcessInfo j in javas)
+        foreach (ProcessInfo java in javas)
         {
             ct.ThrowIfCancellationRequested();
-            await AnalyzeProcessAsync(j, ct).ConfigureAwait(false);
+            await AnalyzeProcessAsync(java, ct).ConfigureAwait(false);
         }
 
         Try("JVM ortam değişkenleri", () => CheckEnvironment());
@@ -63,8 +63,7 @@ public sealed class JvmArgumentsModule : ScanModuleBase
         // --- Argüman bulguları ---
         foreach (JvmFlag flag in analysis.Flags)
         {
-            string? p = flag.Path ?? java.Path;
-            Evidence ev = await BuildFileEvidenceAsync(p, ct, compute: false).ConfigureAwait(false);
+            Evidence ev = await BuildFileEvidenceAsync(flag.Path ?? java.Path, ct, compute: false).ConfigureAwait(false);
             ev.Pid = java.Pid;
             ev.Raw = raw;
             ev.With("arguman", flag.Argument)
@@ -87,7 +86,7 @@ public sealed class JvmArgumentsModule : ScanModuleBase
             .Where(s => !string.IsNullOrEmpty(s))!;
         foreach (string candidate in candidates.Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            foreach (SignatureEntry sig in Signatures.Match(SignatureType.JavaAgent, candidate!))
+            foreach (SignatureEntry sig in Signatures.Match(SignatureType.JavaAgent, candidate))
             {
                 Evidence ev = await BuildFileEvidenceAsync(candidate, ct, compute: false).ConfigureAwait(false);
                 ev.Pid = java.Pid;

@@ -214,8 +214,8 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
 
         Evidence FileEvidence(string? raw = null)
         {
-            var e = new Evidence { Path = target.Path, Sha256 = sha256, Raw = raw }.With("konum", target.Location);
-            return e.With("boyut", info.Length.ToString());
+            return new Evidence { Path = target.Path, Sha256 = sha256, Raw = raw }.With("konum", target.Location)
+                .With("boyut", info.Length.ToString());
         }
 
         foreach (var match in Signatures.Match(SignatureType.ClientFileName, fileName))
@@ -241,17 +241,17 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
 
         var modIds = string.Join(", ", report.ModIds);
         var allHits = report.AllHits().ToList();
-        var genericHits = allHits.Where(h => IsGenericSignature(h.Item1.Signature)).ToList();
+        var genericHits = allHits.Where(h => IsGenericSignature(h.Hit.Signature)).ToList();
 
         // Farklı generic imza sayısı 3'ten azsa generic isabetler zayıf işaret sayılır
         // ve tek tek raporlanmaz.
-        var weakGenericOnly = genericHits.Select(g => g.Item1.Signature.Id).Distinct().Count() < 3;
+        var weakGenericOnly = genericHits.Select(g => g.Hit.Signature.Id).Distinct().Count() < 3;
 
-        foreach (var (hit, embedded) in allHits)
+        foreach (var (hit, jarName) in allHits)
         {
             if (weakGenericOnly && IsGenericSignature(hit.Signature)) continue;
 
-            var evidence = FileEvidence(hit.SampleEntry + (embedded == report.Name ? "" : "  (gömülü jar: " + embedded + ")"))
+            var evidence = FileEvidence(hit.SampleEntry + (jarName == report.Name ? "" : "  (gömülü jar: " + jarName + ")"))
                 .With("isabet_sayisi", hit.Count.ToString())
                 .With("mod_id", modIds)
                 .With("main_class", report.MainClass);
@@ -267,11 +267,11 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
             {
                 Severity = Severity.Info,
                 Title = "Jar'da tekil genel modül adı (zayıf işaret): " + fileName,
-                Description = string.Join(", ", genericHits.Select(h => h.Item1.Signature.Match.Trim('/')).Distinct())
+                Description = string.Join(", ", genericHits.Select(h => h.Hit.Signature.Match.Trim('/')).Distinct())
                               + " adlı sınıf(lar) bulundu. Bu adlar meşru modlarda da geçer; hile istemcileri genelde çok sayıda böyle modül taşır. Tek başına kanıt değil.",
                 Category = "Genel İşaret",
                 EventTime = modified,
-                Evidence = FileEvidence(string.Join("\n", genericHits.Select(h => h.Item1.SampleEntry).Distinct().Take(10)))
+                Evidence = FileEvidence(string.Join("\n", genericHits.Select(h => h.Hit.SampleEntry).Distinct().Take(10)))
                     .With("mod_id", modIds)
             });
         }
@@ -281,8 +281,8 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
         var inModsFolder = target.Location is "mods" or "stray";
 
         // JNIC benzeri kendi native kütüphanesini içeren tanınmayan jar'lar.
-        if (legit != ModLegitimacy.Legit && report.NativeCensus is { } nc
-            && GameIntegrityAnalyzer.LooksNativeObfuscated(nc, report.NativeEntries.Count > 0, report.JnicMarker))
+        if (legit != ModLegitimacy.Legit && report.NativeCensus is { } census
+            && GameIntegrityAnalyzer.LooksNativeObfuscated(census, report.NativeEntries.Count > 0, report.JnicMarker))
         {
             Add(new Finding
             {
@@ -292,14 +292,14 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
                     ? "JNIC ile korunan jar (kod okunamıyor): " + fileName
                     : "Kodu native'e taşınmış jar (JNIC benzeri): " + fileName,
                 Description =
-                    $"{nc.Classes} sınıfta {nc.Methods} metodun {nc.NativeMethods} tanesi native (%{nc.Ratio * 100:0}); " +
+                    $"{census.Classes} sınıfta {census.Methods} metodun {census.NativeMethods} tanesi native (%{census.Ratio * 100:0}); " +
                     "jar kendi native kütüphanesini taşıyor. Bu yöntem kodu okunamaz hale getirir ve hile istemcilerinde kullanılır; " +
                     "meşru modlarda nadirdir. Tek başına kanıt değil — elle kontrol edin.",
                 EventTime = modified,
                 Evidence = FileEvidence("native kütüphaneler: " + string.Join(", ", report.NativeEntries.Take(10))
                     + "\njnic işareti: " + (report.JnicMarker ? "evet" : "hayır"))
                     .With("mod_id", modIds)
-                    .With("native_oran", $"{nc.Ratio:P0}")
+                    .With("native_oran", $"{census.Ratio:P0}")
             });
         }
 

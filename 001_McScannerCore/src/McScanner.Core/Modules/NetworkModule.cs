@@ -71,7 +71,7 @@ public sealed class NetworkModule : ScanModuleBase
         bool IsJava(int pid) => byPid.TryGetValue(pid, out var p) && p.IsJava(Options);
         string NameOf(int pid) => byPid.TryGetValue(pid, out var p) ? p.Name : "PID " + pid;
 
-        string Describe(TcpConnection c) =>
+        string DescribeConnection(TcpConnection c) =>
             $"{NetworkAnalyzer.FormatEndpoint(c.LocalAddress, c.LocalPort)} → {NetworkAnalyzer.FormatEndpoint(c.RemoteAddress, c.RemotePort)} "
             + $"{NetworkAnalyzer.StateName(c.State)} ({NetworkAnalyzer.ScopeLabel(NetworkAnalyzer.ClassifyEndpoint(c.RemoteAddress))})";
 
@@ -85,7 +85,7 @@ public sealed class NetworkModule : ScanModuleBase
             ct.ThrowIfCancellationRequested();
             if (IsJava(connection.Pid))
             {
-                javaLines.Add($"{NameOf(connection.Pid)} (PID {connection.Pid})  TCP  {Describe(connection)}");
+                javaLines.Add($"{NameOf(connection.Pid)} (PID {connection.Pid})  TCP  {DescribeConnection(connection)}");
 
                 // JDWP: Java bir hata ayıklama portunu dinliyor ya da o portta bir hata ayıklayıcıyla konuşuyor.
                 if (connection.IsListening && NetworkAnalyzer.IsDebugPort(connection.LocalPort))
@@ -94,15 +94,15 @@ public sealed class NetworkModule : ScanModuleBase
                         $"{NameOf(connection.Pid)} (PID {connection.Pid}) {NetworkAnalyzer.FormatEndpoint(connection.LocalAddress, connection.LocalPort)} "
                         + "adresinde dinliyor. Bu port JDWP hata ayıklayıcısının "
                         + "yaygın portudur; bağlanan bir araç oyunun sınıflarını ve belleğini çalışma anında değiştirebilir.",
-                        ProcessEvidence(connection.Pid, Describe(connection)).With("port", connection.LocalPort.ToString()));
+                        ProcessEvidence(connection.Pid, DescribeConnection(connection)).With("port", connection.LocalPort.ToString()));
                 }
                 else if (connection.IsEstablished
                          && (NetworkAnalyzer.IsDebugPort(connection.LocalPort) || NetworkAnalyzer.IsDebugPort(connection.RemotePort))
                          && NetworkAnalyzer.ClassifyEndpoint(connection.RemoteAddress) != EndpointScope.Public)
                 {
                     Add(Severity.High, "Java süreci hata ayıklama portunda bağlı",
-                        $"{NameOf(connection.Pid)} (PID {connection.Pid}) bir JDWP hata ayıklama portu üzerinden bağlı: {Describe(connection)}.",
-                        ProcessEvidence(connection.Pid, Describe(connection)));
+                        $"{NameOf(connection.Pid)} (PID {connection.Pid}) bir JDWP hata ayıklama portu üzerinden bağlı: {DescribeConnection(connection)}.",
+                        ProcessEvidence(connection.Pid, DescribeConnection(connection)));
                 }
                 continue;
             }
@@ -114,8 +114,8 @@ public sealed class NetworkModule : ScanModuleBase
             {
                 Add(Severity.Medium, $"Yerel süreç Java'ya bağlı: {NameOf(connection.Pid)}",
                     $"{NameOf(connection.Pid)} (PID {connection.Pid}), {NameOf(peer)} (PID {peer}) Java sürecine loopback üzerinden bağlı: "
-                    + $"{Describe(connection)}. Harici hile istemcileri oyuna enjekte ettikleri parçayla bu yolla haberleşir.",
-                    ProcessEvidence(connection.Pid, Describe(connection)).With("java_pid", peer.ToString()));
+                    + $"{DescribeConnection(connection)}. Harici hile istemcileri oyuna enjekte ettikleri parçayla bu yolla haberleşir.",
+                    ProcessEvidence(connection.Pid, DescribeConnection(connection)).With("java_pid", peer.ToString()));
             }
         }
 

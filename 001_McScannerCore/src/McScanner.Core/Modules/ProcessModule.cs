@@ -108,15 +108,15 @@ public sealed class ProcessModule : ScanModuleBase
             var info = file?.Signature ?? UnknownSignature;
             var zone = file?.Zone ?? PathZone.Other;
             var presence = file?.Presence ?? FilePresence.Unknown;
-            foreach (var v in ProcessAnalyzer.Evaluate(
+            foreach (var verdict in ProcessAnalyzer.Evaluate(
                 process, info, zone, presence,
                 Context.Whitelist.IsTrustedSigner(info.Signer),
                 Context.Whitelist.IsProcessWhitelisted(process.Name)
                     || (process.Path?.Contains(@"\WindowsApps\", StringComparison.OrdinalIgnoreCase) ?? false),
                 parent, process.IsJava(Options)))
             {
-                Add(v.Severity, v.Title, v.Description,
-                    BuildEvidence(process, parent, file).With("kod", v.Code),
+                Add(verdict.Severity, verdict.Title, verdict.Description,
+                    BuildEvidence(process, parent, file).With("kod", verdict.Code),
                     category: "Süreç", eventTime: eventTime);
             }
         }

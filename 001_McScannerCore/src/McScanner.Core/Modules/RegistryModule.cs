@@ -116,8 +116,8 @@ public sealed class RegistryModule : ScanModuleBase
                     ct.ThrowIfCancellationRequested();
                     var value = key.GetValue(valueName)?.ToString() ?? "";
                     var exe = RegistryAnalyzer.ExtractExecutablePath(value, true);
-                    var raw = $@"{hiveName}\{runKey}\{valueName}";
-                    var ev = new Evidence { Path = exe ?? raw, Raw = value }.With("key", raw);
+                    var keyPath = $@"{hiveName}\{runKey}\{valueName}";
+                    var ev = new Evidence { Path = exe ?? keyPath, Raw = value }.With("key", keyPath);
                     var match = Signatures.BestMatch(value, McScanner.Signatures.SignatureType.FileName, McScanner.Signatures.SignatureType.ProcessName);
                     if (match is not null)
                     {
