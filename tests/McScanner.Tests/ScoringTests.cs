@@ -154,7 +154,7 @@ public class ScoringTests
         var injector = F("M12", Severity.High, null, path: javaDll);
         injector.ContextClass = "injector";
         Assert.Equal(EvidenceTier.A, Resolve(injector, context));
-        Assert.Equal(FindingContextResolver.DevToolInJavaWeight, injector.MaxContribution);
+        Assert.Equal(FindingContextResolver.DevToolInJavaCap, injector.MaxContribution);
 
         var devTool = F("M12", Severity.High, null, category: FindingContextResolver.DevToolCategory, path: @"C:\Tools\x64dbg.exe");
         Assert.Equal(EvidenceTier.C, Resolve(devTool, context));

@@ -12,7 +12,7 @@ namespace McScanner.Core;
 public sealed class ScanContext
 {
     private Task<IReadOnlyList<Native.ProcessInfo>>? _processes;
-    private readonly object _processGate = new();
+    private readonly object _gate = new();
 
     private readonly ConcurrentQueue<FileActivityRecord> _fileActivity = new();
     private int _fileActivityTotal;
@@ -63,7 +63,7 @@ public sealed class ScanContext
 
     public Task<IReadOnlyList<Native.ProcessInfo>> GetProcessesAsync(CancellationToken ct)
     {
-        lock (_processGate)
+        lock (_gate)
             _processes ??= Task.Run(() => ProcessProvider?.Invoke() ?? Native.ProcessSnapshot.Capture(), CancellationToken.None);
         return _processes.WaitAsync(ct);
     }
@@ -82,7 +82,7 @@ public sealed class ScanContext
     {
         Interlocked.Add(ref _fileActivityTotal, totalSeen);
         if (!string.IsNullOrEmpty(note))
-            lock (_processGate) _fileActivityNote = _fileActivityNote.Length == 0 ? note : _fileActivityNote + " " + note;
+            lock (_gate) _fileActivityNote = _fileActivityNote.Length == 0 ? note : _fileActivityNote + " " + note;
     }
 
     public FileActivitySummary? BuildFileActivitySummary()
@@ -243,8 +243,8 @@ public sealed class ScanEngine
         // RunAsync her zaman görev döndürsün diye Task.Run içine alınır; böylece senkron
         // çalışan bir modül de zaman aşımı kurallarına dahil olur.
         var work = Task.Run(() => module.RunAsync(moduleSource.Token), CancellationToken.None);
-        var grace = Task.Delay(Timeout.InfiniteTimeSpan, moduleSource.Token);
-        var first = await Task.WhenAny(work, grace).ConfigureAwait(false);
+        var stopRequested = Task.Delay(Timeout.InfiniteTimeSpan, moduleSource.Token);
+        var first = await Task.WhenAny(work, stopRequested).ConfigureAwait(false);
         if (!ReferenceEquals(first, work))
         {
             // İptal/zaman aşımı: işin son bir kısa pay daha tamamlanmasına izin ver.
@@ -365,7 +365,7 @@ public sealed class ScanEngine
 
     private static Finding DiagnosticFinding(IScanModule module, string title, string description, string? raw) => new()
     {
-        ModuleId = module.Id, Title = title, Description = description, Category = "Operasyonel",
+        ModuleId = module.Id, Title = title, Description = description, Category = Categories.Diagnostic,
         Severity = Signatures.Severity.Info, IsDiagnostic = true, Evidence = new Evidence { Raw = raw ?? description },
     };
 

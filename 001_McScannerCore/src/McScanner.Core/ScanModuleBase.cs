@@ -136,7 +136,7 @@ public abstract class ScanModuleBase : IScanModule, IPartialResultSource
             Severity = Severity.Info,
             Title = title,
             Description = detail,
-            Category = "Operasyonel",
+            Category = Categories.Diagnostic,
             IsDiagnostic = true,
             Evidence = new Evidence { Path = path, Raw = detail },
         });

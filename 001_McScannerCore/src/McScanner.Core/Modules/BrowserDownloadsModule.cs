@@ -208,7 +208,7 @@ public sealed class BrowserDownloadsModule : ScanModuleBase
 
     public override string Id => "M10";
     public override string Name => "Tarayıcı & İndirme İzleri";
-    public override string Category => "Kalıntı";
+    public override string Category => Categories.Residue;
     public override int SeverityWeight => 70;
 
     protected override Task ExecuteAsync(CancellationToken ct) => Task.Run(() =>

@@ -127,7 +127,7 @@ public sealed class DriverModule : ScanModuleBase
 
     public override string Name => "Sürücü & Vulnerable Driver";
 
-    public override string Category => "Sürücü";
+    public override string Category => Categories.Driver;
 
     public override bool RequiresAdmin => true;
 

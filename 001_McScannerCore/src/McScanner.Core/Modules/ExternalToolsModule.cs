@@ -25,7 +25,7 @@ namespace McScanner.Core.Modules
 
         public override string Id => "M12";
         public override string Name => "Harici Araçlar";
-        public override string Category => "Harici Araç";
+        public override string Category => Categories.ExternalTool;
 
         protected override async Task ExecuteAsync(CancellationToken ct)
         {

@@ -42,7 +42,7 @@ public sealed partial class InjectionModule : ScanModuleBase
 
     public override string Id => "M3";
     public override string Name => "Enjeksiyon & Modül Analizi";
-    public override string Category => "Enjeksiyon";
+    public override string Category => Categories.Injection;
     public override int SeverityWeight => 100;
     public override bool RequiresAdmin => false;
 

@@ -29,7 +29,7 @@ public sealed class MemorySignatureModule : ScanModuleBase
 
     public override string Id => "M6";
     public override string Name => "Bellek İmzası";
-    public override string Category => "Hile İstemcisi";
+    public override string Category => Categories.CheatClient;
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {

@@ -12,7 +12,7 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
 
     public override string Id => "M5";
     public override string Name => ".minecraft & Jar Taraması";
-    public override string Category => "Hile İstemcisi";
+    public override string Category => Categories.CheatClient;
 
     private const int MaxStrayJars = 600;
     private const int MaxLibraryJars = 6000;
@@ -135,7 +135,7 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
             Title = "Jar taraması özeti",
             Description =
                 $"{roots.Count} oyun dizini, {inspected} jar incelendi ({bytes / 1024 / 1024} MB), {Math.Min(strayCount, MaxStrayJars)} tanesi oyun dizini dışında.",
-            Category = "Operasyonel",
+            Category = Categories.Diagnostic,
             IsDiagnostic = true,
             Evidence = new Evidence { Raw = string.Join(Environment.NewLine, roots) }
         });
@@ -188,7 +188,7 @@ public sealed class MinecraftDirectoryModule : ScanModuleBase
                 Add(new Finding
                 {
                     Severity = Severity.High,
-                    Category = "Enjeksiyon",
+                    Category = Categories.Injection,
                     Title = "Oyun açıkken oyun dosyası değiştirildi: " + fileName,
                     Description =
                         $"Bu {target.Location} dosyası, aynı oyun klasörünü kullanan Java süreci (PID {gameRoot.Value.Pid}) " +

@@ -17,7 +17,7 @@ public sealed class RegistryModule : ScanModuleBase
 
     public override string Id => "M7";
     public override string Name => "Registry";
-    public override string Category => "Kalıntı";
+    public override string Category => Categories.Residue;
     public override int SeverityWeight => 90;
 
     protected override async Task ExecuteAsync(CancellationToken ct)

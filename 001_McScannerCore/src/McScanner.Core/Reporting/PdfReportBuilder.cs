@@ -478,11 +478,11 @@ internal static class PdfReportBuilder
                 return;
             }
 
-            int suspicious = data.FileActivityItems.Count(i => i.Suspicious);
+            int suspiciousCount = data.FileActivityItems.Count(i => i.Suspicious);
             var rows = data.FileActivityItems.Take(MaxFileActivityRows).ToList();
 
             column.Item().PaddingTop(3).Text(
-                    $"Toplam {activity.Total} kayıt · raporda saklanan {activity.Shown} · şüpheli {suspicious} · " +
+                    $"Toplam {activity.Total} kayıt · raporda saklanan {activity.Shown} · şüpheli {suspiciousCount} · " +
                     $"pencere {activity.WindowHours.ToString("0.#", CultureInfo.InvariantCulture)} saat" +
                     (activity.Truncated ? " · liste kırpıldı" : ""))
                 .FontSize(7.5f);

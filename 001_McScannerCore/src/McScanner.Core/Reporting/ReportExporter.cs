@@ -14,7 +14,7 @@ public static class ReportExporter
     {
         ArgumentNullException.ThrowIfNull(result);
         JsonObject document = JsonNode.Parse(ScanJson.Serialize(result))!.AsObject();
-        document["generator"] = "renretra scanner — built by lorbezo";
+        document["generator"] = ReportData.Attribution;
         return document.ToJsonString(new JsonSerializerOptions
         {
             WriteIndented = true,

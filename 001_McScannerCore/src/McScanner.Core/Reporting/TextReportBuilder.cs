@@ -150,7 +150,7 @@ internal static class TextReportBuilder
         AppendFileActivity(sb, data);
 
         sb.AppendLine(Rule);
-        sb.AppendLine($"Rapor oluşturulma: {ReportData.FormatTime(DateTimeOffset.Now)} — renretra scanner — built by lorbezo v{data.Version} (salt-okunur tarama)");
+        sb.AppendLine($"Rapor oluşturulma: {ReportData.FormatTime(DateTimeOffset.Now)} — {ReportData.Attribution} v{data.Version} (salt-okunur tarama)");
         return sb.ToString();
     }
 

@@ -8,7 +8,7 @@ public sealed class FindingContextResolver
     /// <summary>Category of developer tooling findings and the contribution cap applied when such a finding's
     /// module is loaded into a Java process.</summary>
     public const string DevToolCategory = "dev_tool";
-    public const double DevToolInJavaWeight = 8.0;
+    public const double DevToolInJavaCap = 8.0;
 
     public Task<EvidenceTier> ResolveAsync(Finding finding, FindingContext context)
     {
@@ -29,7 +29,7 @@ public sealed class FindingContextResolver
 
         // Known-client signatures: A inside a game root, B elsewhere.
         if (!string.IsNullOrEmpty(finding.SignatureId) &&
-            (finding.Category is "Hile İstemcisi" or "Ghost Client"))
+            (finding.Category is Categories.CheatClient or Categories.GhostClient))
         {
             var underGameRoot = IsUnderGameRoot(path, context);
             return underGameRoot ? EvidenceTier.A : EvidenceTier.B;
@@ -64,7 +64,7 @@ public sealed class FindingContextResolver
         // Resident findings are capped unless they are drivers in a user-writable location outside ProgramData.
         if (finding.ContextClass == "resident")
         {
-            if (finding.Category != "Sürücü" ||
+            if (finding.Category != Categories.Driver ||
                 !PathUtil.IsUserWritable(path) || PathUtil.Classify(path) == PathZone.ProgramData)
             {
                 finding.MaxContribution = 1.0;
@@ -76,7 +76,7 @@ public sealed class FindingContextResolver
         {
             if (HasModuleInJava(path, context))
             {
-                if (finding.ContextClass != "dev") finding.MaxContribution = DevToolInJavaWeight;
+                if (finding.ContextClass != "dev") finding.MaxContribution = DevToolInJavaCap;
                 return EvidenceTier.A;
             }
             if (hasPid || inSession || context.Session.RanInSession(path!)) return EvidenceTier.B;

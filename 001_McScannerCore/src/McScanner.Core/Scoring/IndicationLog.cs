@@ -75,12 +75,12 @@ public static class IndicationBuilder
             return finding.Severity >= Severity.High && tier != EvidenceTier.C ? "warning" : null;
 
         if (!string.IsNullOrEmpty(finding.SignatureId) &&
-            finding.Category is "Hile İstemcisi" or "Ghost Client")
+            finding.Category is Categories.CheatClient or Categories.GhostClient)
             return "cheating";
         if (tier != EvidenceTier.C && finding.Severity >= Severity.Critical) return "cheating";
-        var legacyAvoids = finding.Category == "dev_tool" ||
-                           finding.ContextClass is "resident" or "dev";
-        if (finding.Severity >= Severity.High && (tier != EvidenceTier.C || !legacyAvoids))
+        var isDevOrResident = finding.Category == FindingContextResolver.DevToolCategory ||
+                              finding.ContextClass is "resident" or "dev";
+        if (finding.Severity >= Severity.High && (tier != EvidenceTier.C || !isDevOrResident))
             return "warning";
         return null;
     }

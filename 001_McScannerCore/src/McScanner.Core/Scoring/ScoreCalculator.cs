@@ -34,7 +34,7 @@ public static class ScoreCalculator
         if (IsTraceOnly(f)) return false;
         var tier = f.Tier.GetValueOrDefault();
         if (tier == EvidenceTier.C) return false;
-        if (!string.IsNullOrEmpty(f.SignatureId) && f.Category is "Hile İstemcisi" or "Ghost Client") return true;
+        if (!string.IsNullOrEmpty(f.SignatureId) && f.Category is Categories.CheatClient or Categories.GhostClient) return true;
         return tier == EvidenceTier.A
                && f.ModuleId is "M3" or "M4" or "M6"
                && f.Severity >= Severity.High;
@@ -64,13 +64,13 @@ public static class ScoreCalculator
             double raw = f.Tier switch
             {
                 EvidenceTier.B => (double)f.Severity.Weight() * modW / 100.0 * 0.5,   // behavioral/heuristic: halved
-                EvidenceTier.C => 1.0,                                               // dev tool: flat tiny constant
+                EvidenceTier.C => CTierPoint,                                        // dev tool: flat tiny constant
                 _ => (double)f.Severity.Weight() * modW / 100.0,                     // A (or unset)
             };
             if (f.MaxContribution is { } cap) raw = Math.Min(raw, cap);
             f.Weight = raw;
             byTier[(f.Tier ?? EvidenceTier.A).ToString()]++;
-            if (f.Category == "dev_tool")
+            if (f.Category == FindingContextResolver.DevToolCategory)
             {
                 devToolCount++;
                 if (f.Tier == EvidenceTier.C) devToolIds.Add(f.SignatureId ?? f.Fingerprint); // set-based; Tier-B dev artifacts don't count
@@ -86,18 +86,18 @@ public static class ScoreCalculator
         }
 
         double info = 0, low = 0, rest = 0, cRaw = 0;
-        foreach (var (cap, sev, tier) in dedupe.Values)
+        foreach (var (weight, sev, tier) in dedupe.Values)
         {
             if (tier == EvidenceTier.C)
             {
-                cRaw += cap;
+                cRaw += weight;
                 continue;
             }
             switch (sev)
             {
-                case Severity.Info: info += cap; break;
-                case Severity.Low: low += cap; break;
-                default: rest += cap; break;  // Medium and above
+                case Severity.Info: info += weight; break;
+                case Severity.Low: low += weight; break;
+                default: rest += weight; break;  // Medium and above
             }
         }
         var cContrib = Math.Min(cRaw, ScoreCalculator.CTierCap);  // the C-tier cap
