@@ -34,7 +34,7 @@ public sealed class ScoreResult
     /// <summary>0–100 normalized adjudication score.</summary>
     public int Score { get; set; }
 
-    /// <summary>Localized label (Temiz / Düşük / Şüpheli / Yüksek Şüpheli / Siber İhlal / Hile).</summary>
+    /// <summary>Localized label (Temiz / Şüpheli / Kirli / Net Hile).</summary>
     public string VerdictLabel { get; set; } = "Temiz";
 
     /// <summary>Comparison-safe categorical verdict for export, filters and policy logic.</summary>
@@ -61,19 +61,19 @@ public sealed class ScoreResult
     /// <summary>Counts by severity, used for the summary view.</summary>
     public Dictionary<string, int> BySeverity { get; set; } = new();
 
-    /// <summary>Evidence counts by provenance tier (behavioral/system/tools/contextkit/suspicion).</summary>
+    /// <summary>Evidence counts by provenance tier (A / B / C).</summary>
     public Dictionary<string, int> ByTier { get; set; } = new();
 
     /// <summary>Neutral scoring transparency notes shown in UI/report/panel (no accusatory wording).</summary>
     public List<string> Notes { get; set; } = new();
 
-    /// <summary>İncelenmeli işaretleri (R-22S: panelde şüphe simgesi) — Skor 0 iken de görünür; başlık+gerekçe.</summary>
+    /// <summary>İncelenmeli işaretleri (panelde şüphe simgesi) — Skor 0 iken de görünür; başlık+gerekçe.</summary>
     public List<string> Badges { get; set; } = new();
 }
 
 /// <summary>
 /// The portable, versioned scan artifact. Everything an admin or the panel needs is here,
-/// including the module-status table required by §3.17.
+/// including the module-status table.
 /// </summary>
 public sealed class ScanResult
 {

@@ -10,7 +10,7 @@ namespace McScanner.Core.Analysis;
 /// </summary>
 public static class BootOptionsAnalyzer
 {
-    // NtCodeIntegrity (Win8.1+): IS_CI_* bitleri.
+    // SYSTEM_CODEINTEGRITY_INFORMATION.CodeIntegrityOptions: CODEINTEGRITY_OPTION_* bitleri.
     public const uint CodeIntegrityEnabled = 0x00000001;
     public const uint CodeIntegrityTestSign = 0x00000002;
     public const uint CodeIntegrityUmciEnabled = 0x00000004;

@@ -16,7 +16,7 @@ public sealed class AttributeListEntry
     public ushort AttributeId { get; init; }
 
     /// <summary>48-bit record number of the extension record.</summary>
-    public long RecordNumber => RecordReference & 0xFFFFFFFFFFFFL;
+    public long RecordNumber => RecordReference & NtfsParsers.RecordNumberMask;
 }
 
 /// <summary>
@@ -43,7 +43,7 @@ public sealed class MftRecord
     public long BaseRecordReference { get; set; }
 
     /// <summary>True iff this is a base record (the record number of BaseRecordReference is zero).</summary>
-    public bool IsBaseRecord => (BaseRecordReference & 0xFFFFFFFFFFFFL) == 0;
+    public bool IsBaseRecord => (BaseRecordReference & NtfsParsers.RecordNumberMask) == 0;
 
     // ---- chosen $FILE_NAME (highest-rank namespace) -----------------------
 
@@ -60,7 +60,7 @@ public sealed class MftRecord
 
     /// <summary>Parent directory record number (low 48 bits of
     /// <see cref="ParentReference"/>).</summary>
-    public long ParentRecordNumber => ParentReference & 0xFFFFFFFFFFFFL;
+    public long ParentRecordNumber => ParentReference & NtfsParsers.RecordNumberMask;
 
     /// <summary>Parent directory sequence (high 16 bits of
     /// <see cref="ParentReference"/>).</summary>

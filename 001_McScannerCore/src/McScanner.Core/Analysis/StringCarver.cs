@@ -155,8 +155,7 @@ public static class StringCarver
             return results;
         }
 
-        IReadOnlyCollection<string> wanted = extensions ?? DefaultExtensions;
-        var dotted = wanted.Select(e => e.StartsWith('.') ? e : "." + e).ToArray();
+        var dotted = (extensions ?? DefaultExtensions).Select(e => e.StartsWith('.') ? e : "." + e).ToArray();
 
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var bar = Array.IndexOf(data, (byte)'|');

@@ -70,7 +70,7 @@ public static class WindowAnalyzer
         "OleMainThreadWndClass", "ThumbnailDeviceHelperWnd", "MSTaskSwWClass",
     ];
 
-    // ---------------------------------------------------------- A: registry
+    // ---------------------------------------------------------- signatures
 
     /// <summary>True for windows worth analysing: Java-owned, topmost or with a display affinity.</summary>
     public static bool IsInteresting(WindowInfo window, bool ownerIsJava) =>
@@ -90,7 +90,7 @@ public static class WindowAnalyzer
         return hits;
     }
 
-    // ---------------------------------------------------------- B: heuristics
+    // ---------------------------------------------------------- heuristics
 
     /// <summary>
     /// Verdicts produced from the window geometry + owner trust level. Overlay findings are

@@ -27,15 +27,15 @@ public sealed record WindowInfo(
     public int Width => Math.Max(0, Right - Left);
     public int Height => Math.Max(0, Bottom - Top);
 
-    public bool IsTopmost => (ExStyle & 0x0000_0008) != 0;      // WS_EX_TOPMOST
-    public bool IsLayered => (ExStyle & 0x0008_0000) != 0;      // WS_EX_LAYERED
-    public bool IsClickThrough => (ExStyle & 0x0000_0020) != 0; // WS_EX_TRANSPARENT
-    public bool IsNoActivate => (ExStyle & 0x0800_0000) != 0;   // WS_EX_NOACTIVATE
-    public bool IsToolWindow => (ExStyle & 0x0000_0080) != 0;   // WS_EX_TOOLWINDOW
+    public bool IsTopmost => (ExStyle & WindowAnalyzer.WS_EX_TOPMOST) != 0;
+    public bool IsLayered => (ExStyle & WindowAnalyzer.WS_EX_LAYERED) != 0;
+    public bool IsClickThrough => (ExStyle & WindowAnalyzer.WS_EX_TRANSPARENT) != 0;
+    public bool IsNoActivate => (ExStyle & WindowAnalyzer.WS_EX_NOACTIVATE) != 0;
+    public bool IsToolWindow => (ExStyle & WindowAnalyzer.WS_EX_TOOLWINDOW) != 0;
 
     /// <summary>WDA_MONITOR (1) or WDA_EXCLUDEFROMCAPTURE (0x11): the window is marked not
     /// to appear in screenshots/recordings.</summary>
-    public bool IsCaptureExcluded => DisplayAffinity is 1 or 0x11;
+    public bool IsCaptureExcluded => DisplayAffinity is WindowAnalyzer.WDA_MONITOR or WindowAnalyzer.WDA_EXCLUDEFROMCAPTURE;
 }
 
 /// <summary>

@@ -148,12 +148,12 @@ internal static class PdfReportBuilder
                 KeyValue("Oyuncu", ReportData.Clean(data.Player, 120));
                 KeyValue("Vaka notu", ReportData.Clean(data.CaseNote, MaxRawLength, false));
                 KeyValue("Makine", ReportData.Clean(Dash(result.MachineName), 80));
-                KeyValue("Kullan" + "ıc" + "ı", ReportData.Clean(Dash(result.UserName), 80));
-                KeyValue("Ba" + "şlangıç", data.Started);
-                KeyValue("Biti" + "ş / süre", data.HasFinished ? data.Finished + "  (" + data.Duration + ")" : "-");
-                KeyValue("Y" + "önetici", data.AdminState);
+                KeyValue("Kullanıcı", ReportData.Clean(Dash(result.UserName), 80));
+                KeyValue("Başlangıç", data.Started);
+                KeyValue("Bitiş / süre", data.HasFinished ? data.Finished + "  (" + data.Duration + ")" : "-");
+                KeyValue("Yönetici", data.AdminState);
                 KeyValue("Durum", data.RunState);
-                KeyValue("" + "İmza" + " say" + "ısı", result.SignatureCount.ToString(CultureInfo.InvariantCulture));
+                KeyValue("İmza sayısı", result.SignatureCount.ToString(CultureInfo.InvariantCulture));
             });
 
             row.ConstantItem(150).Background(background).PaddingHorizontal(8).PaddingVertical(12).Column(column =>
@@ -267,7 +267,7 @@ internal static class PdfReportBuilder
                 table.Header(header =>
                 {
                     header.Cell().Element(HeaderCell).Text("ID").SemiBold();
-                    header.Cell().Element(HeaderCell).Text("" + "Modül").SemiBold();
+                    header.Cell().Element(HeaderCell).Text("Modül").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Kategori").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Durum").SemiBold();
                     header.Cell().Element(HeaderCell).AlignRight().Text("Süre").SemiBold();
@@ -317,7 +317,7 @@ internal static class PdfReportBuilder
                 table.Header(header =>
                 {
                     header.Cell().Element(HeaderCell).Text("Önem").SemiBold();
-                    header.Cell().Element(HeaderCell).Text("" + "Modül").SemiBold();
+                    header.Cell().Element(HeaderCell).Text("Modül").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Bulgu ve kanıt").SemiBold();
                 });
 
@@ -368,11 +368,11 @@ internal static class PdfReportBuilder
             {
                 column.Item().Text(text =>
                 {
-                    text.Span("" + "İmza" + ": ").SemiBold();
+                    text.Span("İmza: ").SemiBold();
                     text.Span(ReportData.Clean(Dash(evidence.SignatureStatus), 160));
                     if (!string.IsNullOrWhiteSpace(evidence.Signer))
                     {
-                        text.Span("   " + "İmzalayan" + ": ").SemiBold();
+                        text.Span("   İmzalayan: ").SemiBold();
                         text.Span(ReportData.Clean(evidence.Signer, 160));
                     }
                 });
@@ -380,7 +380,7 @@ internal static class PdfReportBuilder
 
             string when = finding.EventTime.HasValue
                 ? "Olay zamanı: " + ReportData.FormatTime(finding.EventTime) + "   Tespit: " + ReportData.FormatTime(finding.Timestamp)
-                : "" + "Tespit" + ": " + ReportData.FormatTime(finding.Timestamp);
+                : "Tespit: " + ReportData.FormatTime(finding.Timestamp);
             if (evidence.Pid.HasValue)
             {
                 when += "   PID: " + evidence.Pid.Value.ToString(CultureInfo.InvariantCulture);
@@ -415,7 +415,7 @@ internal static class PdfReportBuilder
                 table.Header(header =>
                 {
                     header.Cell().Element(HeaderCell).Text("Önem").SemiBold();
-                    header.Cell().Element(HeaderCell).Text("" + "Modül").SemiBold();
+                    header.Cell().Element(HeaderCell).Text("Modül").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Bulgu").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Dosya yolu").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Neden").SemiBold();
@@ -449,7 +449,7 @@ internal static class PdfReportBuilder
 
                 table.Header(header =>
                 {
-                    header.Cell().Element(HeaderCell).Text("" + "Modül").SemiBold();
+                    header.Cell().Element(HeaderCell).Text("Modül").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Not").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Detay").SemiBold();
                 });
@@ -517,7 +517,7 @@ internal static class PdfReportBuilder
                 table.Header(header =>
                 {
                     header.Cell().Element(HeaderCell).Text("Zaman").SemiBold();
-                    header.Cell().Element(HeaderCell).Text("" + "İşlem").SemiBold();
+                    header.Cell().Element(HeaderCell).Text("İşlem").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Dosya yolu").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Kaynak").SemiBold();
                     header.Cell().Element(HeaderCell).Text("Detay").SemiBold();

@@ -31,8 +31,7 @@ public sealed class FindingContextResolver
         if (!string.IsNullOrEmpty(finding.SignatureId) &&
             (finding.Category is Categories.CheatClient or Categories.GhostClient))
         {
-            var underGameRoot = IsUnderGameRoot(path, context);
-            return underGameRoot ? EvidenceTier.A : EvidenceTier.B;
+            return IsUnderGameRoot(path, context) ? EvidenceTier.A : EvidenceTier.B;
         }
 
         if (path != null && path.Contains("\\WindowsApps\\", StringComparison.OrdinalIgnoreCase))
