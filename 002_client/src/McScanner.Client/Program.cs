@@ -86,14 +86,14 @@ public static class Program
 		}
 		WriteLaunchInfo(url);
 
-		// ---- messages: a background queue that is deliberately NOT awaited before the
+		// ---- queued uploads: sent in the background, deliberately NOT awaited before the
 		// scan starts, bounded by a timeout, so a slow or unreachable server can never
 		// block the launcher from showing the UI and scanning. --------------------------
-		var flush = new CancellationTokenSource(TimeSpan.FromMinutes(3));
+		var flushTimeout = new CancellationTokenSource(TimeSpan.FromMinutes(3));
 		try
 		{
 		if (!options.LocalOnly)
-			_ = Task.Run(async () => { try { await session.FlushQueueAsync(flush.Token).ConfigureAwait(false); } catch (OperationCanceledException) { } });
+			_ = Task.Run(async () => { try { await session.FlushQueueAsync(flushTimeout.Token).ConfigureAwait(false); } catch (OperationCanceledException) { } });
 
 		while (true)
 		{
@@ -123,7 +123,7 @@ public static class Program
 		await app.StopAsync().ConfigureAwait(false);
 		return session.Phase == LauncherPhase.Done ? 0 : 1;
 		}
-		finally { flush?.Dispose(); }
+		finally { flushTimeout?.Dispose(); }
 	}
 
 	/// <summary>Builds the minimal HTTP host. Kestrel serves the embedded static site

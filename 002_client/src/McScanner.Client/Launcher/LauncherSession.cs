@@ -231,8 +231,7 @@ public sealed class LauncherSession
 			{
 				_live = _live.Select(m => m.Id == p.ModuleId ? m with { Status = p.Status.ToString(), FindingCount = p.FindingCount } : m).ToList();
 				Percent = Math.Max(Percent, p.Percent);
-				var running = _live.FirstOrDefault(m => m.Status == nameof(ModuleRunStatus.Running));
-				CurrentModule = running?.Name;
+				CurrentModule = _live.FirstOrDefault(m => m.Status == nameof(ModuleRunStatus.Running))?.Name;
 			}
 			progress?.Invoke(p);
 		};
